@@ -25,5 +25,8 @@ namespace WKRace.Protocol {
         LobbyBusy = 18,
         NotHost = 19,
         ModsNotApproved = 20,
+        NotEnoughPlayers = 21,
+        UnknownMatch = 22,
+        WorldMismatch = 23,
     }
 }

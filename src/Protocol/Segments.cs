@@ -69,7 +69,7 @@ namespace WKRace.Protocol
             var segment = Find(id);
             if (segment == null || segment.Artifacts)
                 return rules;
-            return rules & ~MatchRules.IncludesArtifacts;
+            return rules & ~MatchRules.ArtifactBans;
         }
     }
 }
