@@ -402,7 +402,7 @@ namespace WKRace.Server
             // _byConnection.
             foreach (var conn in _byConnection.Keys.ToArray())
             {
-                conn.Send(new ErrorMessage(ErrorCode.ServerShutdown, "Server is shutting down"));
+                conn.Send(new ErrorMessage(ErrorCode.ServerShuttingDown, "Server is shutting down"));
                 conn.Close("shutdown");
             }
             _store.Flush();
@@ -555,13 +555,13 @@ namespace WKRace.Server
                 // as another.
                 if (!PlayerStore.TokenMatches(record.TokenHash, hash))
                 {
-                    conn.Send(new ErrorMessage(ErrorCode.WrongToken, "This player id belongs to someone else."));
+                    conn.Send(new ErrorMessage(ErrorCode.BadToken, "This player id belongs to someone else."));
                     conn.Close("bad token");
                     return;
                 }
                 if (record.Banned)
                 {
-                    conn.Send(new ErrorMessage(ErrorCode.WrongToken, "This player is banned from the server" + (string.IsNullOrEmpty(record.BanReason) ? "." : ": " + record.BanReason)));
+                    conn.Send(new ErrorMessage(ErrorCode.BadToken, "This player is banned from the server" + (string.IsNullOrEmpty(record.BanReason) ? "." : ": " + record.BanReason)));
                     conn.Close("banned");
                     return;
                 }
@@ -681,7 +681,7 @@ namespace WKRace.Server
             // client why.
             if (SteamRequiredForRanked && player.Record.SteamHash == null)
             {
-                player.Send(new ErrorMessage(ErrorCode.SteamRequired, "Ranked matches need your Steam account. Start the game through Steam: it links by itself."));
+                player.Send(new ErrorMessage(ErrorCode.SteamLinkRequired, "Ranked matches need your Steam account. Start the game through Steam: it links by itself."));
                 return;
             }
 
@@ -752,6 +752,20 @@ namespace WKRace.Server
         }
 
         /// <summary>
+        /// Counts for a pair of game builds how often they made the same world ([0]) and how often
+        /// different worlds ([1]); BuildsPlayTogether reads it. Equal or unknown builds are not noted.
+        /// </summary>
+        void NoteWorlds(string tagA, string tagB, bool sameWorld)
+        {
+            var gameA = BuildTag.GameBuild(tagA);
+            var gameB = BuildTag.GameBuild(tagB);
+            if (gameA.Length == 0 || gameB.Length == 0 || gameA == gameB) return;
+            var key = BuildPair(gameA, gameB);
+            if (!_buildPairs.TryGetValue(key, out var seen)) _buildPairs[key] = seen = new int[2];
+            seen[sameWorld ? 0 : 1]++;
+        }
+
+        /// <summary>
         /// How far apart two queued players may be and still be matched, given how long they have waited.
         /// </summary>
         static int RatingWindow(long waitedMs) => 150 + (int)(waitedMs / 1000) * 25;
@@ -813,7 +827,7 @@ namespace WKRace.Server
             if (recent.Count >= limit)
             {
                 // Say it rather than dropping it silently: the right answer is to wait a minute.
-                player.Send(new ErrorMessage(ErrorCode.Busy, "Too many lobby attempts. Wait a minute and try again."));
+                player.Send(new ErrorMessage(ErrorCode.RateLimited, "Too many lobby attempts. Wait a minute and try again."));
                 return false;
             }
             recent.Enqueue(now);
@@ -881,7 +895,7 @@ namespace WKRace.Server
             EndSolo(player, "joined a lobby");
             if (!_lobbies.TryGetValue(join.LobbyId, out var lobby))
             {
-                player.Send(new ErrorMessage(ErrorCode.UnknownLobby, "That lobby code is not valid or the lobby has closed."));
+                player.Send(new ErrorMessage(ErrorCode.LobbyNotFound, "That lobby code is not valid or the lobby has closed."));
                 return;
             }
             // Joining your own lobby again just resends its state, except when the host sits
@@ -903,7 +917,7 @@ namespace WKRace.Server
             }
             if (lobby.Match != null)
             {
-                player.Send(new ErrorMessage(ErrorCode.LobbyInMatch, "That lobby is in a match right now. Try the code again when it is over."));
+                player.Send(new ErrorMessage(ErrorCode.LobbyBusy, "That lobby is in a match right now. Try the code again when it is over."));
                 return;
             }
             if (lobby.Members.Count >= lobby.MaxPlayers)
@@ -917,7 +931,7 @@ namespace WKRace.Server
             // A segment lobby needs a client that knows segments.
             if (lobby.Segment != 0 && !BuildTag.AtLeast(player.ClientVersion, SegmentsVersion))
             {
-                player.Send(new ErrorMessage(ErrorCode.SegmentTooOld,
+                player.Send(new ErrorMessage(ErrorCode.LobbyBuildMismatch,
                     $"That lobby plays a segment, which needs WK Race {SegmentsVersion} or newer. Update the mod."));
                 return;
             }
@@ -931,7 +945,7 @@ namespace WKRace.Server
             // a different mod version.
             if (!BuildsPlayTogether(join.GameBuild, lobby.GameBuild))
             {
-                player.Send(new ErrorMessage(ErrorCode.SegmentTooOld,
+                player.Send(new ErrorMessage(ErrorCode.LobbyBuildMismatch,
                     BuildTag.CompatibleBesidesGame(join.GameBuild, lobby.GameBuild)
                         ? "You and the host are on different versions of White Knuckle, and those two make different worlds. Both need the same one."
                         : "You and the host have different versions of the WK Race mod. Both need the latest."));
@@ -968,12 +982,12 @@ namespace WKRace.Server
             var lobby = player.Lobby;
             if (lobby == null)
             {
-                player.Send(new ErrorMessage(ErrorCode.UnknownLobby, "You are not in a lobby."));
+                player.Send(new ErrorMessage(ErrorCode.LobbyNotFound, "You are not in a lobby."));
                 return;
             }
             if (!ReferenceEquals(lobby.Host, player))
             {
-                player.Send(new ErrorMessage(ErrorCode.NotLobbyHost, $"Only the host ({lobby.Host.Record.Name}) can start the match."));
+                player.Send(new ErrorMessage(ErrorCode.NotHost, $"Only the host ({lobby.Host.Record.Name}) can start the match."));
                 return;
             }
             // Ignoring a second start avoids creating two matches for one lobby.
