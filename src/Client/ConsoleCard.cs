@@ -12,11 +12,3 @@ internal enum ConsoleCard
     UnrankedSolo,
     Replays,
 }
-
-internal enum ConsoleMenu
-{
-    Main,
-    Ranked,
-    Lobby,
-    Unranked,
-}

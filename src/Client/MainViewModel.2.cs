@@ -11,6 +11,7 @@ using System.Windows.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Steamworks;
+using UnityEngine;
 using WKRace.Protocol;
 
 namespace WKRace.Client

@@ -12,7 +12,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using WKRace.Mod;
 using WKRace.Protocol;
-using WKRace.Util;
 
 namespace WKRace.Client
 {
@@ -138,7 +137,7 @@ namespace WKRace.Client
             }
 
             string host = s.Members.Where(x => x.Host).Select(x => x.Name).FirstOrDefault() ?? "the host";
-            if (s.Mode == MatchMode.OneVsOne)
+            if (s.Mode == MatchMode.Duel)
             {
                 LobbyText = s.YouAreHost
                     ? "Press REMATCH to play again."

@@ -246,7 +246,7 @@ namespace WKRace.Client
                     Name = entry.Name,
                     Activity = ActivityText(entry.Activity),
                     Brush = entry.You ? Theme.Good
-                        : entry.Activity == PlayerActivity.Idle ? Theme.Accent : Theme.Warn,
+                        : entry.Activity == PlayerActivity.Online ? Theme.Accent : Theme.Warn,
                     You = entry.You,
                     LobbyId = entry.LobbyId,
                     Watchable = entry.Watchable,

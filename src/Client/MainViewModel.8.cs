@@ -218,7 +218,7 @@ internal sealed partial class MainViewModel : ObservableObject
     // and Steam's lobby list names whoever is hosting it right now.
     private void JoinSteamByCode()
     {
-        if (!LobbyCode.TryDecode(_joinCode, out var code))
+        if (!WKRace.Protocol.LobbyCode.TryDecode(_joinCode, out var code))
         {
             LobbyText = "That lobby code is not valid. Codes look like WKR-ABCD-1234; check it was copied completely.";
             return;
@@ -403,7 +403,7 @@ internal sealed partial class MainViewModel : ObservableObject
                     Players = players + "/" + max,
                     State = racing ? "IN A MATCH" : (players >= max ? "FULL" : "OPEN"),
                     Brush = racing || players >= max ? Theme.Muted : Theme.Good,
-                    JoinCommand = new RelayCommand(() => JoinSteamLobby(captured), () =>
+                    JoinCommand = new RelayCommand(() => JoinSteamLobby(captured, 0), () =>
                         !_steamBusy && _phase != ClientPhase.InMatch && !racing && players < max),
                     WatchCommand = new RelayCommand(() => WatchSteamLobby(captured), () =>
                         !_steamBusy && _phase != ClientPhase.InMatch

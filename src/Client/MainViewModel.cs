@@ -501,7 +501,7 @@ sealed partial class MainViewModel : ObservableObject
 
     private DateTime _browseAskedAt;
 
-    private ConsoleMenu? _menu;
+    private ConsoleMenu _menu;
 
     private void RequestLobbyList()
     {
@@ -561,7 +561,7 @@ sealed partial class MainViewModel : ObservableObject
     // One row of the list is as good as a code: build the join up and go.
     private void JoinListedLobby(uint id)
     {
-        JoinCode = LobbyCode.Encode(id);
+        JoinCode = WKRace.Protocol.LobbyCode.Encode(id);
         JoinLobby();
     }
 

@@ -322,7 +322,7 @@ internal static class GameBridge
         uint hash = Fnv1a.Offset;
         // Track count AND artifact bans are part of the world's identity: a client that missed a Track (say, a
         // patch-year mismatch) or that changed the artifact list must not be comparable to one that did not.
-        hash = Fnv1a.Add(hash, 5);
+        hash = Fnv1a.Add(hash, RaceGuarantees.RulesVersion);
         hash = Fnv1a.Add(hash, (byte)RaceGuarantees.Rules);
         foreach (string id in ArtifactBans.Current())
         {

@@ -1364,6 +1364,11 @@ namespace WKRace.Mod
                 Label(center - 600f, y, 1200f, 22f, "CHEATS DETECTED - THIS RUN WILL BE DISQUALIFIED", 16f, Behind, TextAlignmentOptions.Center);
                 y -= 24f;
             }
+            if (HookHealth.Count > 0)
+            {
+                Label(center - 600f, y, 1200f, 22f, HookHealth.Summary(), 14f, Behind, TextAlignmentOptions.Center);
+                y -= 24f;
+            }
             if (!linkUp && s.IsActive && !s.Held)
                 Label(center - 600f, y, 1200f, 22f, "LOST CONNECTION TO WKSR", 15f, Behind, TextAlignmentOptions.Center);
         }

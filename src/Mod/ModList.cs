@@ -18,7 +18,7 @@ namespace WKRace.Mod
             var mods = new List<ModEntry>();
             try
             {
-                foreach (KeyValuePair<string, PluginInfo> pair in Chainloader.PluginInfos)
+                foreach (KeyValuePair<string, BepInEx.PluginInfo> pair in Chainloader.PluginInfos)
                 {
                     var meta = pair.Value != null ? pair.Value.Metadata : null;
                     // Uses the dictionary key when the metadata or its GUID is missing. Entries

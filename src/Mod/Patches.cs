@@ -3,7 +3,6 @@ using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 using WKRace.Protocol;
-using WKRace.UI;
 
 namespace WKRace.Mod
 {

@@ -78,7 +78,7 @@ namespace WKRace.Mod
             foreach (var owner in info.Owners)
             {
                 if (string.IsNullOrEmpty(owner) || string.Equals(owner, Plugin.Id, StringComparison.OrdinalIgnoreCase)) continue;
-                PluginInfo pi;
+                BepInEx.PluginInfo pi;
                 // Owners are Harmony ids. An owner is shown by plugin name when a loaded plugin
                 // has that GUID, otherwise by the raw id. Duplicate names are listed once.
                 var name = Chainloader.PluginInfos.TryGetValue(owner, out pi) && pi != null && pi.Metadata != null && !string.IsNullOrEmpty(pi.Metadata.Name) ? pi.Metadata.Name : owner;

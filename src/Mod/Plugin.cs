@@ -5,10 +5,13 @@ using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using WKRace.Protocol;
-using WKRace.UI;
 
 namespace WKRace.Mod
 {
+    /// <summary>
+    /// This GUID is also the Harmony id and the id that ModList and PlayerCheck leave out; all four
+    /// must match.
+    /// </summary>
     [BepInPlugin(Plugin.Id, Plugin.Name, Plugin.Version)]
     [BepInDependency("com.prideunique.imuibepinex", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("com.monksilly.WKLib", BepInDependency.DependencyFlags.HardDependency)]
@@ -32,6 +35,7 @@ namespace WKRace.Mod
             // this mod out.
             _harmony = new Harmony(Id);
             Patches.Apply(_harmony);
+            // The controller lives on the plugin's GameObject and so shares its lifetime.
             gameObject.AddComponent<RaceController>();
             MenuUi.Init();
             Log.LogInfo(Name + " " + Version + " loaded.");

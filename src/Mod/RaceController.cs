@@ -102,7 +102,7 @@ namespace WKRace.Mod
             if (s == null)      { return; }
             switch (e.Kind)
             {
-                case EventKind.Use:
+                case RunEventKind.ItemUsed:
                 {
                     // Shown in the feed while watching; a use is not replayed.
                     if (!e.History && (_spectator != null || s.Spectating)

@@ -528,19 +528,19 @@ namespace WKRace.Mod {
                     PathOf(level.transform, a.transform), PathOf(level.transform, b.transform)));
                 // Machines are sorted by path for the same reason as the spawners, so the seeded
                 // pick lands on the same machine for both racers.
-                var machine = machines[Pick(rule.Item + "/machine/" + level.levelName, machines.Count)];
+                var chosen = machines[Pick(rule.Item + "/machine/" + level.levelName, machines.Count)];
 
                 // The slot is picked among all buttons, and whatever purchase it held is
                 // overwritten.
-                int slot = Pick(rule.Item + "/slot/" + level.levelName, machine.buttons.Length);
-                machine.buttons[slot].purchase = FindPurchase(machine, rule.Item);
+                int slot = Pick(rule.Item + "/slot/" + level.levelName, chosen.buttons.Length);
+                chosen.buttons[slot].purchase = FindPurchase(chosen, rule.Item);
                 // The buttons are refreshed through reflection. When the method is missing, the
                 // purchase is still swapped but the refresh call is skipped.
-                VendingUpdateButtons?.Invoke(machine, null);
+                VendingUpdateButtons?.Invoke(chosen, null);
 
                 rule.Satisfied = true;
                 Plugin.Log.LogInfo($"Guarantee: {rule.Item} stocked in {level.levelName}" +
-                                   $" at {PathOf(level.transform, machine.transform)} slot {slot}");
+                                   $" at {PathOf(level.transform, chosen.transform)} slot {slot}");
             }
         }
 

@@ -56,7 +56,7 @@ internal static class RunEvents
             return;
         }
 
-        Report((byte)RunEventKind.Item, ItemLabel(__instance.item), Vector3.zero);
+        Report((byte)RunEventKind.ItemUsed, ItemLabel(__instance.item), Vector3.zero);
     }
 
     /// <summary>
@@ -114,7 +114,7 @@ internal static class RunEvents
             return;
         }
 
-        Report((byte)RunEventKind.ZoneEnter, __instance.name, __instance.transform.position);
+        Report((byte)RunEventKind.TriggerZone, __instance.name, __instance.transform.position);
     }
 
     private static void EventZonePrefix(UT_EventZone __instance, Collider other)
@@ -134,7 +134,7 @@ internal static class RunEvents
             return;
         }
 
-        Report((byte)RunEventKind.EventZoneEnter, __instance.name, __instance.transform.position);
+        Report((byte)RunEventKind.EventZone, __instance.name, __instance.transform.position);
     }
 
     private static void BranchPrefix(UT_BranchGenerator __instance)
@@ -244,7 +244,7 @@ internal static class RunEvents
 
                 return true;
             }
-            case (byte)RunEventKind.ZoneEnter:
+            case (byte)RunEventKind.TriggerZone:
             {
                 var zone = Find<UT_TriggerZone>(e.Name, shared);
                 if (zone == null)
@@ -265,7 +265,7 @@ internal static class RunEvents
 
                 return true;
             }
-            case (byte)RunEventKind.EventZoneEnter:
+            case (byte)RunEventKind.EventZone:
             {
                 var zone = Find<UT_EventZone>(e.Name, shared);
                 if (zone == null)
