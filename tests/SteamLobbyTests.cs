@@ -1,0 +1,159 @@
+extern alias mod;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Steamworks;
+using mod::WKRace.Client;
+using mod::WKRace.Lobbies;
+using WKRace.Protocol;
+using Xunit;
+
+namespace WKRace.Tests
+{
+    /// <summary>Steam lobbies hosted in the game: the plug-in's walks through the example, and the relay join.</summary>
+    public class SteamLobbyTests
+    {
+        [Fact]
+        public void SteamWalkShowsThePagesWithoutAServer()
+        {
+            var run = GameHostRun.Play("steam", Debug("steam"), "--seconds 45");
+            Assert.Contains("WKSR menu test: browser before hosting: No public lobbies right now.", run.Log);
+            Assert.Contains("WKSR menu test: done.", run.Log);
+            Assert.DoesNotContain("FAILED", run.Log);
+            Assert.Contains("STEAM LOBBIES", run.Screen);
+            Assert.Contains("NOT IN A LOBBY", run.Screen);
+        }
+
+        [Fact]
+        public void HostedSteamLobbyPlaysATestPlayerOnTheTestPort()
+        {
+            int port = FreePort();
+            var debug = Debug("steam-lobby");
+            debug["HostTcpPort"] = port.ToString();
+            var run = GameHostRun.Start("steam-lobby", debug, "--seconds 120 --climb-every 1");
+
+            // The second player: a protocol client on the test port, with the code the host's walk logs.
+            var log = Path.Combine(run.Folder, "BepInEx", "LogOutput.log");
+            LobbyCode code = null;
+            for (var waited = 0; code == null; waited++)
+            {
+                Assert.True(waited < 120, "no lobby code in the log");
+                Thread.Sleep(500);
+                var text = File.Exists(log) ? File.ReadAllText(log) : "";
+                var at = text.IndexOf("WKSR menu test: lobby code ", StringComparison.Ordinal);
+                if (at >= 0) LobbyCode.TryDecode(text.Substring(at + 27, 13), out code);
+            }
+            var tcp = new TcpClient();
+            tcp.Connect(IPAddress.Loopback, port);
+            tcp.ReceiveTimeout = 60000;
+            var stream = tcp.GetStream();
+            Send(stream, new ClientHello { PlayerId = Guid.NewGuid(), Name = "Bob", ClientVersion = "0.9.6", GameConnected = true });
+            Expect<ServerWelcome>(stream);
+            Send(stream, new LobbyJoin { LobbyId = code.LobbyId });
+            Assert.Equal("hello from the host", Expect<ChatMessage>(stream).Text);
+            var found = Expect<MatchFound>(stream);
+            Send(stream, new MatchReady { MatchId = found.MatchId });
+            Send(stream, new PlayerReady { MatchId = found.MatchId });
+            Expect<MatchStart>(stream);
+            // Bob stays on the first level; the host climbs to the top and wins.
+            Assert.Equal(MatchOutcome.Loss, Expect<MatchResult>(stream).Outcome);
+            run.Wait();
+            tcp.Close();
+
+            Assert.DoesNotContain("FAILED", run.Log);
+            Assert.Contains("WKSR menu test: browser while hosting: 1 lobby. TestPlayer 1V1 1/2 OPEN", run.Log);
+            Assert.Contains("lobby host: Bob joined", run.Log);
+            Assert.Contains("WKSR menu test: after leaving: NOT IN A LOBBY", run.Log);
+            Assert.Contains("WKSR menu test: done.", run.Log);
+            // Left Steam too: the player's settings no longer choose Steam lobbies.
+            var settings = Directory.GetFiles(run.Folder, "client.a.json", SearchOption.AllDirectories);
+            Assert.Contains("\"SteamLobbies\": false", File.ReadAllText(settings[0]));
+        }
+
+        [Fact]
+        public void RelayPlayerSignsInWithItsSteamIdentityAndPlays()
+        {
+            var log = new ConcurrentQueue<string>();
+            var lobbyHost = new LobbyHost(log.Enqueue);
+            Assert.Null(lobbyHost.Start(0));
+            ulong hostId = SteamClient.SteamId;
+            var host = new BlockingCollection<Message>();
+            var own = lobbyHost.ConnectLocal(() => new ClientHello { Name = "Ann", ClientVersion = "0.9.6", GameConnected = true });
+            own.Received += host.Add;
+            own.Start();
+            Assert.Equal(LobbyHost.SteamPlayerId(hostId), Next<ServerWelcome>(host).PlayerId);
+            own.Send(new LobbyCreate { Mode = MatchMode.Duel });
+            uint lobby = Next<LobbyCreated>(host).LobbyId;
+
+            // The joining player's game: the same process signed in as a second Steam user.
+            SteamClient.SignInForTests(76561190000000002UL, "Bob");
+            var bob = new BlockingCollection<Message>();
+            var link = new SteamHostLink(hostId, () => new ClientHello { PlayerId = Guid.NewGuid(), Name = "Bob", ClientVersion = "0.9.6", GameConnected = true });
+            link.Received += bob.Add;
+            link.Start();
+            Assert.Equal(LobbyHost.SteamPlayerId(76561190000000002UL), Next<ServerWelcome>(bob).PlayerId);
+            link.Send(new LobbyJoin { LobbyId = lobby });
+            Guid match = Next<MatchFound>(bob).MatchId;
+            Assert.Equal("Bob", Next<MatchFound>(host).OpponentName);
+            foreach (var side in new IServerLink[] { own, link })
+            {
+                side.Send(new MatchReady { MatchId = match });
+                side.Send(new PlayerReady { MatchId = match });
+            }
+            Next<MatchStart>(bob);
+            Next<MatchStart>(host);
+
+            // A message that cannot be read closes that peer only.
+            var raw = SteamNetworkingSockets.ConnectRelay<HostConnection>(hostId, LobbyHost.VirtualPort);
+            for (var i = 0; i < 300 && !raw.Connected; i++) { raw.Receive(); Thread.Sleep(10); }
+            raw.Connection.SendMessage(new byte[] { 0xFF, 1, 2 });
+            for (var i = 0; i < 300 && !raw.Ended; i++) { raw.Receive(); Thread.Sleep(10); }
+            Assert.True(raw.Ended);
+            Assert.Contains(log, l => l.StartsWith("lobby host: unreadable message from a player", StringComparison.Ordinal));
+            link.Send(new Ping { ClientTimeMs = 5 });
+            Next<Pong>(bob, p => p.ClientTimeMs == 5);
+            link.Stop();
+            lobbyHost.Stop(null);
+        }
+
+        static T Next<T>(BlockingCollection<Message> received, Func<T, bool> wanted = null) where T : Message
+        {
+            Message message;
+            while (received.TryTake(out message, 10000))
+                if (message is T found && (wanted == null || wanted(found))) return found;
+            throw new TimeoutException("no " + typeof(T).Name);
+        }
+
+        static Dictionary<string, string> Debug(string action)
+        {
+            return new Dictionary<string, string> { ["OpenMenu"] = "true", ["MenuAction"] = action, ["AutoScreenshots"] = "true", ["Profile"] = "a" };
+        }
+
+        static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        static void Send(Stream stream, Message message) { FrameIO.WriteFrame(stream, MessageCodec.Encode(message)); }
+
+        /// <summary>The next message of this kind, passing over others.</summary>
+        static T Expect<T>(Stream stream) where T : Message
+        {
+            for (int i = 0; i < 200; i++)
+            {
+                byte[] frame = FrameIO.ReadFrame(stream);
+                Assert.NotNull(frame);
+                if (MessageCodec.Decode(frame) is T wanted) return wanted;
+            }
+            throw new InvalidOperationException("no " + typeof(T).Name);
+        }
+    }
+}
