@@ -81,6 +81,7 @@ namespace WKRace.Tests
             var lobbyHost = new LobbyHost(log.Enqueue);
             Assert.Null(lobbyHost.Start(0));
             ulong hostId = SteamClient.SteamId;
+            string hostName = SteamClient.Name;
             var host = new BlockingCollection<Message>();
             var own = lobbyHost.ConnectLocal(() => new ClientHello { Name = "Ann", ClientVersion = "0.9.6", GameConnected = true });
             own.Received += host.Add;
@@ -118,6 +119,7 @@ namespace WKRace.Tests
             Next<Pong>(bob, p => p.ClientTimeMs == 5);
             link.Stop();
             lobbyHost.Stop(null);
+            SteamClient.SignInForTests(hostId, hostName);
         }
 
         static T Next<T>(BlockingCollection<Message> received, Func<T, bool> wanted = null) where T : Message
