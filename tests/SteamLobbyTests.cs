@@ -15,6 +15,7 @@ using Xunit;
 namespace WKRace.Tests
 {
     /// <summary>Steam lobbies hosted in the game: the plug-in's walks through the example, and the relay join.</summary>
+    [Collection("Engine")]
     public class SteamLobbyTests
     {
         [Fact]
