@@ -53,7 +53,7 @@ namespace WKRace.Client
 
         public static ClientSettings Load(string profile)
         {
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WKRace");
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "WKRace");
             Directory.CreateDirectory(folder);
             // Each profile keeps a separate file, so several clients on one machine keep separate
             // identities.

@@ -436,7 +436,7 @@ namespace WKRace.Client
 
         private void ExportMatchData()
         {
-            string folder = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            string folder = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
             // Minute resolution means a second export within the same minute overwrites the first
             // file.
             string path = Path.Combine(folder, "WKSR-matches-" + DateTime.Now.ToString("yyyyMMdd-HHmm", CultureInfo.InvariantCulture) + ".txt");
