@@ -1090,7 +1090,7 @@ namespace WKRace.Mod
             Title(gui, "SAVED REPLAYS", "The runs you saved with SAVE REPLAY. They stay on this PC. RUN AGAINST starts an unranked run on the same seed, with the same modifiers and bans, against the replay as a ghost.");
 
             ImList.BeginList(gui, new ImSize(ImLayoutUtility.GetLayoutWidth(gui), 300));
-            foreach (var row in vm.ReplayRows)
+            foreach (var row in new System.Collections.Generic.List<ReplayRowModel>(vm.ReplayRows))
             {
                 float rowHeight = ImLayoutUtility.GetRowHeight(gui);
                 ImLayoutUtility.BeginHorizontal(gui);
