@@ -73,6 +73,8 @@ public class CL_GameManager : MonoBehaviour
     private void Update()
     {
         if (localPlayer == null) localPlayer = ENT_Player.playerObject;
+        // The game's pause key opens and closes the pause menu.
+        if (InputManager.ButtonDown("Pause")) { if (isPaused) UnPause(); else Pause(); }
         if (!isPaused && !hasWon && !IsLoading() && localPlayer != null && !isDead()) gameTime += Time.deltaTime;
     }
 
@@ -387,6 +389,13 @@ public class InputManager : MonoBehaviour
             input.vector = v;
             input.axis = v.magnitude;
         }
+    }
+
+    /// <summary>Whether the named button went down in the last input update.</summary>
+    internal static bool ButtonDown(string name)
+    {
+        var button = instance != null ? instance.buttonInputs.Find(b => b.name == name) : null;
+        return button != null && button.Down;
     }
 
     public static Vector2 GetLookVector()
