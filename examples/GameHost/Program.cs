@@ -22,7 +22,8 @@ namespace WKRace.GameHost
         private static int Main(string[] args)
         {
             double seconds = 120, climbEvery = 3;
-            int dieAt = -1;
+            int dieAt = -1, pressAt = -1;
+            string press = null;
             var keys = new List<(double At, KeyCode Key)>();
             var clicks = new List<(double At, string Label)>();
             for (var i = 0; i < args.Length; i++)
@@ -33,10 +34,11 @@ namespace WKRace.GameHost
                     case "--seconds": seconds = double.Parse(value, CultureInfo.InvariantCulture); i++; break;
                     case "--climb-every": climbEvery = double.Parse(value, CultureInfo.InvariantCulture); i++; break;
                     case "--die-at": dieAt = int.Parse(value, CultureInfo.InvariantCulture); i++; break;
+                    case "--press": pressAt = (int)At(value); press = value.Substring(value.IndexOf(':') + 1); i++; break;
                     case "--key": keys.Add((At(value), Enum.Parse<KeyCode>(value.Substring(value.IndexOf(':') + 1)))); i++; break;
                     case "--click": clicks.Add((At(value), value.Substring(value.IndexOf(':') + 1))); i++; break;
                     default:
-                        Console.Error.WriteLine("usage: GameHost [--seconds N] [--climb-every S] [--die-at LEVEL] "
+                        Console.Error.WriteLine("usage: GameHost [--seconds N] [--climb-every S] [--die-at LEVEL] [--press LEVEL:BUTTON] "
                             + "[--key SECOND:KEY]... [--click SECOND:LABEL]...   (run it in the game folder)");
                         return 2;
                 }
@@ -67,7 +69,8 @@ namespace WKRace.GameHost
                 EngineLoop.RunFrame((float)(now - last), pressed);
                 last = now;
 
-                // The player's part: once a run world has loaded, climb a level every few seconds, win at the top.
+                // The player's part: once a run world has loaded, climb a level every few seconds (in level --press LEVEL
+                // press its button first), win at the top.
                 if (SceneManager.GetActiveScene().name == GameStandIn.RunScene && WorldLoader.isLoaded
                     && ENT_Player.playerObject != null && !ENT_Player.playerObject.dead && !CL_GameManager.gMan.isPaused)
                 {
@@ -76,6 +79,7 @@ namespace WKRace.GameHost
                     {
                         nextClimb = now + climbEvery;
                         if (level + 1 == dieAt) GameStandIn.Die("fall");
+                        else if (level == pressAt && GameStandIn.PressButton(press)) pressAt = -1;
                         else if (GameStandIn.ClimbToNextLevel() != null) level++;
                         else GameStandIn.ReachTop();
                     }
@@ -105,6 +109,12 @@ namespace WKRace.GameHost
 
         private static bool Click(string label)
         {
+            // A game button (main or pause menu) with that text, else a WKSR window button.
+            foreach (var button in UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsSortMode.None))
+            {
+                var text = button.GetComponentInChildren<TMPro.TextMeshProUGUI>();
+                if (text != null && text.text == label) { button.onClick.Invoke(); return true; }
+            }
             ImuiClicks.Click(label);
             return true;
         }
