@@ -105,21 +105,17 @@ namespace UnityEngine
     public static class Input
     {
         private static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> Up = new HashSet<KeyCode>();
         private static readonly HashSet<int> Buttons = new HashSet<int>();
 
         public static string inputString { get; private set; } = "";
         public static Vector3 mousePosition { get; private set; }
         public static Vector2 mouseScrollDelta { get; private set; }
 
-        /// <summary>A key pressed in a frame is down (and held) for that frame, and up in the next.</summary>
+        /// <summary>A key pressed in a frame is down (and held) for that frame.</summary>
         internal static void BeginFrame(IEnumerable<KeyCode> keys, string typed, Vector3 mouse, Vector2 scroll, int[] buttons)
         {
-            Up.Clear();
-            Up.UnionWith(Down);
             Down.Clear();
             if (keys != null) Down.UnionWith(keys);
-            Up.ExceptWith(Down);
             inputString = typed ?? "";
             mousePosition = mouse;
             mouseScrollDelta = scroll;
@@ -129,9 +125,7 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) { return Down.Contains(key); }
         public static bool GetKey(KeyCode key) { return Down.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { return Up.Contains(key); }
         public static bool GetMouseButtonDown(int button) { return Buttons.Contains(button); }
-        public static bool GetMouseButton(int button) { return Buttons.Contains(button); }
     }
 
     public enum KeyCode

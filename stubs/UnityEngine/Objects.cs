@@ -228,8 +228,6 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object { return LiveOf<T>(false).ToArray(); }
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object { return LiveOf<T>(false).ToArray(); }
 
-        public static T FindObjectOfType<T>() where T : Object { return LiveOf<T>(false).FirstOrDefault(); }
-        public static T FindFirstObjectByType<T>() where T : Object { return LiveOf<T>(false).FirstOrDefault(); }
     }
 
     public class ScriptableObject : Object
@@ -592,10 +590,6 @@ namespace UnityEngine
         /// <summary>The scale along the local axes as seen from the world (exact while rotations are not skewed).</summary>
         public Vector3 lossyScale { get { return _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale); } }
 
-        public Vector3 forward { get { return rotation * Vector3.forward; } }
-        public Vector3 right { get { return rotation * Vector3.right; } }
-        public Vector3 up { get { return rotation * Vector3.up; } }
-
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
             this.position = position;
@@ -616,17 +610,6 @@ namespace UnityEngine
         }
 
         private static float Divide(float a, float b) { return b == 0f ? 0f : a / b; }
-
-        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-
-        public void LookAt(Transform target) { LookAt(target.position, Vector3.up); }
-        public void LookAt(Vector3 worldPosition) { LookAt(worldPosition, Vector3.up); }
-
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            var d = worldPosition - position;
-            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
-        }
 
         public void SetParent(Transform p) { SetParent(p, true); }
 
@@ -704,7 +687,6 @@ namespace UnityEngine
         }
 
         public void SetAsFirstSibling() { SetSiblingIndex(0); }
-        public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
 
         private List<Transform> SceneRoots()
         {
