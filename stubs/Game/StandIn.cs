@@ -10,20 +10,14 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 /// <summary>
-/// The player's part (stand-in only). Call <see cref="Boot"/> once, then run frames with EngineLoop.RunFrame. The
-/// player acts only while alive, not locked and the game not paused; each action says whether it happened.
+/// The player's part (stand-in only). Call RegisterScenes and load the menu scene, then run frames with
+/// EngineLoop.RunFrame. The player acts only while alive, not locked and the game not paused; each action says
+/// whether it happened.
 /// </summary>
 public static class GameStandIn
 {
     public const string MenuScene = "Main-Menu";
     public const string RunScene = "Game-Main";
-
-    /// <summary>Registers the game's scenes with the scene manager and loads the main menu.</summary>
-    public static void Boot()
-    {
-        RegisterScenes();
-        SceneManager.LoadScene(MenuScene);
-    }
 
     public static void RegisterScenes()
     {
@@ -38,16 +32,6 @@ public static class GameStandIn
         WorldLoader.SetPresetSeed(seed);
         CL_GameManager.gamemode = GameAssets.Campaign;
         SceneManager.LoadScene(GameAssets.Campaign.gamemodeScene);
-    }
-
-    /// <summary>The name of the level the player is in ("" outside a run).</summary>
-    public static string CurrentLevelName
-    {
-        get
-        {
-            var info = WorldLoader.instance != null ? WorldLoader.instance.GetCurrentLevel() : null;
-            return info != null && info.GetLevel() != null ? info.GetLevel().levelName : "";
-        }
     }
 
     /// <summary>Climbs into the next level (its OnEnter runs); null when the player can't or is in the last.</summary>
@@ -121,16 +105,6 @@ public static class GameStandIn
         var eventZone = Nearest<UT_EventZone>(name);
         if (eventZone == null) return false;
         eventZone.OnTriggerEnter(player.capsuleCollider);
-        return true;
-    }
-
-    /// <summary>Uses the item in the player's hand.</summary>
-    public static bool UseItem()
-    {
-        var player = ActivePlayer();
-        var item = player != null ? player.GetComponentInChildren<HandItem>() : null;
-        if (item == null) return false;
-        item.TryUse();
         return true;
     }
 
