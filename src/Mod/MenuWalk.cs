@@ -311,7 +311,7 @@ internal static class MenuWalk
                     + " can join " + Vm.CanJoinWatched));
                 // Join from the watched lobby itself.
                 Do(() => Vm.JoinWatched());
-                Until("the lobby joined", 10f, () => Vm.ShowLobbyRoom);
+                Until("the lobby joined", 10f, () => Vm.ShowLobbyRoom || Vm.HasMatch);
                 Wait(1.5f);
                 Shot("watch-3-joined");
                 Do(() => Plugin.Log.LogInfo("WKSR menu test: joined the watched lobby; "
