@@ -23,6 +23,7 @@ namespace WKRace.GameHost
         {
             double seconds = 120, climbEvery = 3;
             int dieAt = -1;
+            var keepPlaying = false;
             var keys = new List<(double At, KeyCode Key)>();
             var clicks = new List<(double At, string Label)>();
             for (var i = 0; i < args.Length; i++)
@@ -35,9 +36,10 @@ namespace WKRace.GameHost
                     case "--die-at": dieAt = int.Parse(value, CultureInfo.InvariantCulture); i++; break;
                     case "--key": keys.Add((At(value), Enum.Parse<KeyCode>(value.Substring(value.IndexOf(':') + 1)))); i++; break;
                     case "--click": clicks.Add((At(value), value.Substring(value.IndexOf(':') + 1))); i++; break;
+                    case "--keep-playing": keepPlaying = true; break;
                     default:
                         Console.Error.WriteLine("usage: GameHost [--seconds N] [--climb-every S] [--die-at LEVEL] "
-                            + "[--key SECOND:KEY]... [--click SECOND:LABEL]...   (run it in the game folder)");
+                            + "[--key SECOND:KEY]... [--click SECOND:LABEL]... [--keep-playing]   (run it in the game folder)");
                         return 2;
                 }
             }
@@ -82,7 +84,7 @@ namespace WKRace.GameHost
                 }
                 else nextClimb = -1;
 
-                if (now >= nextLogCheck)
+                if (now >= nextLogCheck && !keepPlaying)
                 {
                     nextLogCheck = now + 1;
                     if (File.Exists(log) && ReadShared(log).Contains(DoneLine)) break;
