@@ -24,6 +24,7 @@ namespace WKRace.GameHost
             double seconds = 120, climbEvery = 3;
             int dieAt = -1, pressAt = -1;
             string press = null;
+            var keepPlaying = false;
             var keys = new List<(double At, KeyCode Key)>();
             var clicks = new List<(double At, string Label)>();
             for (var i = 0; i < args.Length; i++)
@@ -37,9 +38,10 @@ namespace WKRace.GameHost
                     case "--press": pressAt = (int)At(value); press = value.Substring(value.IndexOf(':') + 1); i++; break;
                     case "--key": keys.Add((At(value), Enum.Parse<KeyCode>(value.Substring(value.IndexOf(':') + 1)))); i++; break;
                     case "--click": clicks.Add((At(value), value.Substring(value.IndexOf(':') + 1))); i++; break;
+                    case "--keep-playing": keepPlaying = true; break;
                     default:
                         Console.Error.WriteLine("usage: GameHost [--seconds N] [--climb-every S] [--die-at LEVEL] [--press LEVEL:BUTTON] "
-                            + "[--key SECOND:KEY]... [--click SECOND:LABEL]...   (run it in the game folder)");
+                            + "[--key SECOND:KEY]... [--click SECOND:LABEL]... [--keep-playing]   (run it in the game folder)");
                         return 2;
                 }
             }
@@ -86,7 +88,7 @@ namespace WKRace.GameHost
                 }
                 else nextClimb = -1;
 
-                if (now >= nextLogCheck)
+                if (now >= nextLogCheck && !keepPlaying)
                 {
                     nextLogCheck = now + 1;
                     if (File.Exists(log) && ReadShared(log).Contains(DoneLine)) break;
