@@ -36,6 +36,21 @@ namespace WKRace.Tests
             Assert.Throws<ProtocolException>(() => FrameIO.ReadFrame(new MemoryStream(data)));
         }
 
+        /// <summary>A lobby code reads back however it is typed; a mistyped one is refused, never another lobby.</summary>
+        [Fact]
+        public void LobbyCodesReadBackAndMistakesAreRefused()
+        {
+            string code = LobbyCode.Encode(123456789);
+            Assert.True(LobbyCode.TryDecode(code, out var back));
+            Assert.Equal(123456789u, back.LobbyId);
+            Assert.True(LobbyCode.TryDecode(" " + code.ToLowerInvariant().Replace("-", " ").Replace('0', 'o'), out back));
+            Assert.Equal(123456789u, back.LobbyId);
+            var typo = code.Substring(0, code.Length - 1) + (code[code.Length - 1] == 'A' ? 'B' : 'A');
+            Assert.False(LobbyCode.TryDecode(typo, out _));
+            Assert.False(LobbyCode.TryDecode(code.Substring(1 + code.IndexOf('-')) + "7", out _));
+            Assert.False(LobbyCode.TryDecode(LobbyCode.Encode(0), out _));
+        }
+
         [Fact]
         public void OversizeBodyIsNotFramed()
         {
