@@ -53,6 +53,32 @@ namespace WKRace.Tests
             return this;
         }
 
+        /// <summary>The [Debug] settings that open the WKSR window and walk it with this action (none: no walk).</summary>
+        public static Dictionary<string, string> Debug(string action, string profile = "a")
+        {
+            return new Dictionary<string, string>
+            {
+                ["OpenMenu"] = action == null ? "false" : "true", ["MenuAction"] = action ?? "", ["AutoScreenshots"] = "true", ["Profile"] = profile,
+            };
+        }
+
+        /// <summary>A loopback port nothing listens on now.</summary>
+        public static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>The text of the screenshots with this tag, in order ("" when none).</summary>
+        public string Shots(string tag)
+        {
+            var dir = Path.Combine(Folder, "BepInEx", "WKRace-screenshots");
+            return Directory.Exists(dir) ? string.Join("\n", Directory.GetFiles(dir, "*-" + tag + ".png").OrderBy(f => f).Select(File.ReadAllText)) : "";
+        }
+
         public static GameHostRun Play(string name, IDictionary<string, string> debug, string args)
         {
             return Start(name, debug, args).Wait();

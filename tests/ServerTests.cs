@@ -1,12 +1,6 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using WKRace.Protocol;
-using WKRace.Server;
 using Xunit;
 
 namespace WKRace.Tests
@@ -19,11 +13,12 @@ namespace WKRace.Tests
         [Fact]
         public void ClientSignsIn()
         {
-            using var server = new Server();
+            using var server = new TestServer();
             var client = server.Connect();
             var id = Guid.NewGuid();
             client.Send(new ClientHello { PlayerId = id, Name = "Ann", ClientVersion = "0.9.6" });
-            var welcome = client.Expect<ServerWelcome>(skip: false);
+            var welcome = client.Expect<ServerWelcome>();
+            Assert.Same(welcome, client.Seen[0]);
             Assert.Equal(id, welcome.PlayerId);
             Assert.Equal("Ann", welcome.Name);
         }
@@ -31,8 +26,8 @@ namespace WKRace.Tests
         [Fact]
         public void LobbyDuelEndsInMatchResult()
         {
-            using var server = new Server("--countdown-ms", "0");
-            var (a, b, id) = server.Race();
+            using var server = new TestServer("--countdown-ms", "0");
+            var (a, b, id) = Race(server);
             a.Send(new SplitReached { Attempt = 1, Index = 0, Level = "M1_Silos", RaceTimeMs = 1 });
             Assert.Equal("M1_Silos", b.Expect<OpponentSplit>().Level);
             a.Send(new PlayerFinished { Attempt = 1, RaceTimeMs = 2 });
@@ -46,7 +41,7 @@ namespace WKRace.Tests
         [Fact]
         public void NamesAreCleanedAndKeptUnique()
         {
-            using var server = new Server();
+            using var server = new TestServer();
             Assert.Equal("alice", server.SignIn("  al<i>ce\t ").Welcome.Name);
             Assert.Equal("ALICE 2", server.SignIn("ALICE").Welcome.Name);
             // A numbered name stays within 24 characters by giving up the stem's end.
@@ -54,20 +49,20 @@ namespace WKRace.Tests
             Assert.Equal("abcdefghijklmnopqrstuv 2", server.SignIn("abcdefghijklmnopqrstuvwx").Welcome.Name);
             var bad = server.Connect();
             bad.Send(new ClientHello { PlayerId = Guid.NewGuid(), Name = "#<>" });
-            Assert.Equal(ErrorCode.InvalidName, bad.Expect<ErrorMessage>(skip: false).Code);
+            Assert.Equal(ErrorCode.InvalidName, bad.Expect<ErrorMessage>().Code);
         }
 
         [Fact]
         public void LobbyJoinRefusals()
         {
-            using var server = new Server("--lobby-attempts-per-minute", "2");
-            var host = server.SignIn("Ann").Client;
+            using var server = new TestServer("--lobby-attempts-per-minute", "2");
+            var host = server.SignIn("Ann");
             host.Send(new LobbyCreate { Mode = MatchMode.Duel, GameBuild = Build });
             uint lobby = host.Expect<LobbyCreated>().LobbyId;
             host.Send(new LobbyJoin { LobbyId = lobby, GameBuild = Build });
             Assert.Equal(ErrorCode.NotEnoughPlayers, host.Expect<ErrorMessage>().Code);
 
-            var b = server.SignIn("Bob").Client;
+            var b = server.SignIn("Bob");
             b.Send(new LobbyJoin { LobbyId = lobby + 1, GameBuild = Build });
             Assert.Equal(ErrorCode.LobbyNotFound, b.Expect<ErrorMessage>().Code);
             b.Send(new LobbyJoin { LobbyId = lobby, GameBuild = "steam-1|mod-0.9.5" });
@@ -76,10 +71,10 @@ namespace WKRace.Tests
             b.Send(new LobbyJoin { LobbyId = lobby, GameBuild = Build });
             Assert.Equal(ErrorCode.RateLimited, b.Expect<ErrorMessage>().Code);
 
-            var c = server.SignIn("Cid").Client;
+            var c = server.SignIn("Cid");
             c.Send(new LobbyJoin { LobbyId = lobby, GameBuild = Build });
             c.Expect<LobbyState>();
-            var d = server.SignIn("Dee").Client;
+            var d = server.SignIn("Dee");
             d.Send(new LobbyJoin { LobbyId = lobby, GameBuild = Build });
             Assert.Equal(ErrorCode.LobbyBusy, d.Expect<ErrorMessage>().Code);
         }
@@ -87,9 +82,9 @@ namespace WKRace.Tests
         [Fact]
         public void FinishTimesAreHeldToTheServerClock()
         {
-            using (var server = new Server("--countdown-ms", "0"))
+            using (var server = new TestServer("--countdown-ms", "0"))
             {
-                var (a, b, _) = server.Race();
+                var (a, b, _) = Race(server);
                 Thread.Sleep(300);
                 // Ann's claims are cut to the race clock; Bob's real time may lie at most 1.5 s under it,
                 // so his later finish is the faster one.
@@ -100,9 +95,9 @@ namespace WKRace.Tests
                 Assert.Equal(MatchOutcome.Loss, lost.Outcome);
                 Assert.InRange(lost.YourTimeMs, 900, 20_000);
             }
-            using (var server = new Server("--countdown-ms", "0", "--min-finish-seconds", "60"))
+            using (var server = new TestServer("--countdown-ms", "0", "--min-finish-seconds", "60"))
             {
-                var (a, b, _) = server.Race();
+                var (a, b, _) = Race(server);
                 a.Send(new PlayerFinished { Attempt = 1, RaceTimeMs = 59_000 });
                 var won = b.Expect<MatchResult>();
                 Assert.Equal(MatchOutcome.Win, won.Outcome);
@@ -110,83 +105,23 @@ namespace WKRace.Tests
             }
         }
 
-        /// <summary>A server program's listener on a port the system picks, stopped on Dispose.</summary>
-        sealed class Server : IDisposable
+        /// <summary>Ann opens a 1v1 lobby, Bob joins, both load and ready up: the race has started.</summary>
+        static (Peer A, Peer B, Guid MatchId) Race(TestServer server)
         {
-            readonly TcpHost _host;
-            readonly List<TcpClient> _clients = new List<TcpClient>();
-
-            public Server(params string[] args)
+            var a = server.SignIn("Ann");
+            var b = server.SignIn("Bob");
+            a.Send(new LobbyCreate { Mode = MatchMode.Duel, GameBuild = Build });
+            b.Send(new LobbyJoin { LobbyId = a.Expect<LobbyCreated>().LobbyId, GameBuild = Build });
+            Guid id = a.Expect<MatchFound>().MatchId;
+            Assert.Equal(id, b.Expect<MatchFound>().MatchId);
+            foreach (var c in new[] { a, b })
             {
-                _host = new TcpHost(ServerOptions.Parse(new[] { "--port", "0" }.Concat(args).ToArray()), null);
-                _host.Start();
+                c.Send(new MatchReady { MatchId = id, WorldHash = 7 });
+                c.Send(new PlayerReady { MatchId = id });
             }
-
-            public Client Connect()
-            {
-                var tcp = new TcpClient();
-                _clients.Add(tcp);
-                tcp.Connect(IPAddress.Loopback, _host.Port);
-                // Every read waits at most 5 s.
-                tcp.ReceiveTimeout = 5000;
-                return new Client(tcp.GetStream());
-            }
-
-            public (Client Client, ServerWelcome Welcome) SignIn(string name)
-            {
-                var client = Connect();
-                client.Send(new ClientHello { PlayerId = Guid.NewGuid(), Name = name, ClientVersion = "0.9.6", GameConnected = true });
-                return (client, client.Expect<ServerWelcome>(skip: false));
-            }
-
-            /// <summary>Ann opens a 1v1 lobby, Bob joins, both load and ready up: the race has started.</summary>
-            public (Client A, Client B, Guid MatchId) Race()
-            {
-                var a = SignIn("Ann").Client;
-                var b = SignIn("Bob").Client;
-                a.Send(new LobbyCreate { Mode = MatchMode.Duel, GameBuild = Build });
-                b.Send(new LobbyJoin { LobbyId = a.Expect<LobbyCreated>().LobbyId, GameBuild = Build });
-                Guid id = a.Expect<MatchFound>().MatchId;
-                Assert.Equal(id, b.Expect<MatchFound>().MatchId);
-                foreach (var c in new[] { a, b })
-                {
-                    c.Send(new MatchReady { MatchId = id, WorldHash = 7 });
-                    c.Send(new PlayerReady { MatchId = id });
-                }
-                a.Expect<MatchStart>();
-                b.Expect<MatchStart>();
-                return (a, b, id);
-            }
-
-            public void Dispose()
-            {
-                _host.Stop();
-                _host.Wait();
-                foreach (var tcp in _clients) tcp.Close();
-            }
-        }
-
-        sealed class Client
-        {
-            readonly Stream _stream;
-
-            public Client(Stream stream) { _stream = stream; }
-
-            public void Send(Message message) { FrameIO.WriteFrame(_stream, MessageCodec.Encode(message)); }
-
-            /// <summary>The next message of this kind, passing over others unless skip is false.</summary>
-            public T Expect<T>(bool skip = true) where T : Message
-            {
-                for (int i = 0; i < 50; i++)
-                {
-                    byte[] frame = FrameIO.ReadFrame(_stream);
-                    Assert.NotNull(frame);
-                    Message message = MessageCodec.Decode(frame);
-                    if (message is T wanted) return wanted;
-                    Assert.True(skip, "expected " + typeof(T).Name + ", got " + message.Type);
-                }
-                throw new InvalidOperationException("no " + typeof(T).Name);
-            }
+            a.Expect<MatchStart>();
+            b.Expect<MatchStart>();
+            return (a, b, id);
         }
     }
 }

@@ -1,10 +1,7 @@
 extern alias mod;
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Steamworks;
 using mod::WKRace.Client;
@@ -21,7 +18,7 @@ namespace WKRace.Tests
         [Fact]
         public void SteamWalkShowsThePagesWithoutAServer()
         {
-            var run = GameHostRun.Play("steam", Debug("steam"), "--seconds 45");
+            var run = GameHostRun.Play("steam", GameHostRun.Debug("steam"), "--seconds 45");
             Assert.Contains("WKSR menu test: browser before hosting: No public lobbies right now.", run.Log);
             Assert.Contains("WKSR menu test: done.", run.Log);
             Assert.DoesNotContain("FAILED", run.Log);
@@ -32,8 +29,8 @@ namespace WKRace.Tests
         [Fact]
         public void HostedSteamLobbyPlaysATestPlayerOnTheTestPort()
         {
-            int port = FreePort();
-            var debug = Debug("steam-lobby");
+            int port = GameHostRun.FreePort();
+            var debug = GameHostRun.Debug("steam-lobby");
             debug["HostTcpPort"] = port.ToString();
             var run = GameHostRun.Start("steam-lobby", debug, "--seconds 120 --climb-every 1");
 
@@ -48,22 +45,19 @@ namespace WKRace.Tests
                 var at = text.IndexOf("WKSR menu test: lobby code ", StringComparison.Ordinal);
                 if (at >= 0) LobbyCode.TryDecode(text.Substring(at + 27, 13), out code);
             }
-            var tcp = new TcpClient();
-            tcp.Connect(IPAddress.Loopback, port);
-            tcp.ReceiveTimeout = 60000;
-            var stream = tcp.GetStream();
-            Send(stream, new ClientHello { PlayerId = Guid.NewGuid(), Name = "Bob", ClientVersion = "0.9.6", GameConnected = true });
-            Expect<ServerWelcome>(stream);
-            Send(stream, new LobbyJoin { LobbyId = code.LobbyId });
-            Assert.Equal("hello from the host", Expect<ChatMessage>(stream).Text);
-            var found = Expect<MatchFound>(stream);
-            Send(stream, new MatchReady { MatchId = found.MatchId });
-            Send(stream, new PlayerReady { MatchId = found.MatchId });
-            Expect<MatchStart>(stream);
+            var bob = Peer.Connect(port);
+            bob.Send(new ClientHello { PlayerId = Guid.NewGuid(), Name = "Bob", ClientVersion = "0.9.6", GameConnected = true });
+            bob.Expect<ServerWelcome>();
+            bob.Send(new LobbyJoin { LobbyId = code.LobbyId });
+            Assert.Equal("hello from the host", bob.Expect<ChatMessage>().Text);
+            var found = bob.Expect<MatchFound>();
+            bob.Send(new MatchReady { MatchId = found.MatchId });
+            bob.Send(new PlayerReady { MatchId = found.MatchId });
+            bob.Expect<MatchStart>();
             // Bob stays on the first level; the host climbs to the top and wins.
-            Assert.Equal(MatchOutcome.Loss, Expect<MatchResult>(stream).Outcome);
+            Assert.Equal(MatchOutcome.Loss, bob.Expect<MatchResult>().Outcome);
             run.Wait();
-            tcp.Close();
+            bob.Close();
 
             Assert.DoesNotContain("FAILED", run.Log);
             Assert.Contains("WKSR menu test: browser while hosting: 1 lobby. TestPlayer 1V1 1/2 OPEN", run.Log);
@@ -129,34 +123,6 @@ namespace WKRace.Tests
             while (received.TryTake(out message, 10000))
                 if (message is T found && (wanted == null || wanted(found))) return found;
             throw new TimeoutException("no " + typeof(T).Name);
-        }
-
-        static Dictionary<string, string> Debug(string action)
-        {
-            return new Dictionary<string, string> { ["OpenMenu"] = "true", ["MenuAction"] = action, ["AutoScreenshots"] = "true", ["Profile"] = "a" };
-        }
-
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        static void Send(Stream stream, Message message) { FrameIO.WriteFrame(stream, MessageCodec.Encode(message)); }
-
-        /// <summary>The next message of this kind, passing over others.</summary>
-        static T Expect<T>(Stream stream) where T : Message
-        {
-            for (int i = 0; i < 200; i++)
-            {
-                byte[] frame = FrameIO.ReadFrame(stream);
-                Assert.NotNull(frame);
-                if (MessageCodec.Decode(frame) is T wanted) return wanted;
-            }
-            throw new InvalidOperationException("no " + typeof(T).Name);
         }
     }
 }
