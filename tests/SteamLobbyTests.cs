@@ -48,6 +48,8 @@ namespace WKRace.Tests
             var bob = Peer.Connect(port);
             bob.Send(new ClientHello { PlayerId = Guid.NewGuid(), Name = "Bob", ClientVersion = "0.9.6", GameConnected = true });
             bob.Expect<ServerWelcome>();
+            // The lobby host announces the version its clients carry, so no update strip.
+            Assert.Equal("0.9.6", bob.Expect<ServerStatus>().LatestVersion);
             bob.Send(new LobbyJoin { LobbyId = code.LobbyId });
             Assert.Equal("hello from the host", bob.Expect<ChatMessage>().Text);
             var found = bob.Expect<MatchFound>();
@@ -60,6 +62,7 @@ namespace WKRace.Tests
             bob.Close();
 
             Assert.DoesNotContain("FAILED", run.Log);
+            Assert.DoesNotContain("reports WKSR", run.Log);
             Assert.Contains("WKSR menu test: browser while hosting: 1 lobby. TestPlayer 1V1 1/2 OPEN", run.Log);
             Assert.Contains("lobby host: Bob joined", run.Log);
             Assert.Contains("WKSR menu test: after leaving: NOT IN A LOBBY", run.Log);
