@@ -52,6 +52,14 @@ namespace WKRace.Tests
         }
 
         [Fact]
+        public void UnrankedSoloRunIsAnnouncedAsSolo()
+        {
+            Message sent = null;
+            new SoloHost(7, MatchRules.None, "Ann", 1000, null, () => 0, m => sent = m).Start();
+            Assert.Equal(MatchMode.Solo, Assert.IsType<MatchFound>(sent).Mode);
+        }
+
+        [Fact]
         public void OversizeBodyIsNotFramed()
         {
             Assert.Throws<ProtocolException>(() => FrameIO.Pack(new byte[ProtocolConstants.MaxFrameSize + 1]));

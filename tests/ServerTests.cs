@@ -80,6 +80,22 @@ namespace WKRace.Tests
         }
 
         [Fact]
+        public void OpeningALobbyEndsWatchingAnother()
+        {
+            using var server = new TestServer();
+            server.HostLobby("Ann", MatchRules.None);
+            var bob = server.SignIn("Bob");
+            uint watched = bob.FindLobby(MatchMode.Duel);
+            bob.Send(new SpectateRequest { LobbyId = watched });
+            Assert.Equal(1, bob.Expect<WatchedLobby>().Spectators);
+            bob.Send(new LobbyCreate { Mode = MatchMode.Duel });
+            bob.Expect<LobbyCreated>();
+            var cid = server.SignIn("Cid");
+            cid.Send(new SpectateRequest { LobbyId = watched });
+            Assert.Equal(1, cid.Expect<WatchedLobby>().Spectators);
+        }
+
+        [Fact]
         public void FinishTimesAreHeldToTheServerClock()
         {
             using (var server = new TestServer("--countdown-ms", "0"))

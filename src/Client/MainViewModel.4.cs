@@ -519,13 +519,14 @@ namespace WKRace.Client
                     return;
                 }
                 _gameMs = state.RaceTimeMs;
-                if (_practice != null)
+                SoloHost practice = _practice;
+                if (practice != null)
                 {
-                    _practice.NoteGameTime(state.RaceTimeMs);
+                    practice.NoteGameTime(state.RaceTimeMs);
                 }
 
                 // The voice listener follows the player outside solo runs.
-                if (_practice == null)
+                if (practice == null)
                 {
                     _voice.SetListener(state);
                 }
@@ -539,7 +540,7 @@ namespace WKRace.Client
 
                 // Solo runs stay local; otherwise the state goes to the server.
                 IServerLink server = _server;
-                if (_practice == null && server != null)
+                if (practice == null && server != null)
                 {
                     server.Send(message);
                 }

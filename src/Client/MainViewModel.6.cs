@@ -524,7 +524,8 @@ namespace WKRace.Client
                 {
                     File.AppendAllText(logPath, LogLines[LogLines.Count - 1] + Environment.NewLine);
                 }
-                catch (IOException)
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException
+                                           || ex is ArgumentException || ex is NotSupportedException)
                 {
                 }
         }

@@ -479,7 +479,8 @@ sealed partial class MainViewModel : ObservableObject
     public string BrowseStatus { get => _browseStatus; private set => Set(ref _browseStatus, value); }
 
     public ICommand RefreshBrowseCommand => _refreshBrowseCommand ??= new RelayCommand(RequestLobbyList,
-        () => !_browseBusy && _phase != ClientPhase.InMatch);
+        () => (!_browseBusy || !SteamMode && DateTime.UtcNow - _browseAskedAt >= TimeSpan.FromSeconds(4))
+              && _phase != ClientPhase.InMatch);
 
     private bool _lobbyBrowser; // the server never heard of the list: join by code instead
 

@@ -66,8 +66,9 @@ namespace WKRace.Mod
             // "host:port" splits at the last colon, e.g. "localhost:47601" gives host "localhost"
             // and port 47601. Without a colon, port 47600 is used.
             var colon = test.LastIndexOf(':');
-            if (colon > 0 && int.TryParse(test.Substring(colon + 1), out port))
+            if (colon > 0 && int.TryParse(test.Substring(colon + 1), out var given))
             {
+                port = given;
                 host = test.Substring(0, colon);
             }
             Plugin.Log.LogWarning("WKSR uses the test server " + host + ":" + port +

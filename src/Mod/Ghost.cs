@@ -61,17 +61,21 @@ internal sealed class Ghost
         _targetYaw = s.Yaw;
         _targetPitch = s.Pitch;
 
+        bool wasLeft = _holdLeft, wasRight = _holdRight;
         _holdLeft = (s.Flags & StateFlags.LeftHold) != 0;
         _holdRight = (s.Flags & StateFlags.RightHold) != 0;
-        // A hand that isn't holding keeps its last target, which Tick doesn't use in that case.
+        // A hand that isn't holding keeps its last target, which Tick doesn't use in that case. A
+        // hand that starts holding snaps to its grip instead of sliding from an old position.
         if (_holdLeft)
         {
             _targetLeft = new Vector3(s.LeftX, s.LeftY, s.LeftZ) + offset;
+            if (!wasLeft) _left = _targetLeft;
         }
 
         if (_holdRight)
         {
             _targetRight = new Vector3(s.RightX, s.RightY, s.RightZ) + offset;
+            if (!wasRight) _right = _targetRight;
         }
 
         _dead = (s.Flags & StateFlags.Dead) != 0;
@@ -178,8 +182,9 @@ internal sealed class Ghost
     {
         if (_root != null)
         {
-            // The parts are children of the root and go with it.
+            // The parts are children of the root and go with it; the material does not.
             Object.Destroy(_root);
+            Object.Destroy(_material);
         }
 
         _root = null;

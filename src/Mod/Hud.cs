@@ -504,6 +504,10 @@ namespace WKRace.Mod
         {
             if (_root != null) UnityEngine.Object.Destroy(_root);
             if (_material != null) UnityEngine.Object.Destroy(_material);
+            // The made sprites and their textures are kept from unloading, so they go here too.
+            foreach (Sprite made in new[] { _speakerQuiet, _speakerLoud, _arrow != null ? _arrow.sprite : null })
+                if (made != null) { UnityEngine.Object.Destroy(made.texture); UnityEngine.Object.Destroy(made); }
+            _speakerQuiet = _speakerLoud = null;
             _root = null;
         }
 

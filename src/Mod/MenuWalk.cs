@@ -322,7 +322,8 @@ internal static class MenuWalk
                 Do(() => Plugin.Log.LogInfo("WKSR menu test: players: " + Vm.PlayersStatus
                     + " " + string.Join(" | ", Vm.PlayerRows.Select(r => r.Name + " "
                         + r.Activity + (r.LobbyId != 0 ? " (joinable)" : "")))));
-                // Picks the first row that is not you. If every row is you, null is selected.
+                // Picks the first row that is not you, once the list has one.
+                Until("another player in the list", 10f, () => Vm.PlayerRows.Any(r => !r.You));
                 Do(() => Vm.SelectPlayer(
                     Vm.PlayerRows.FirstOrDefault(r => !r.You) is { } other ? other : null));
                 Wait(1f);

@@ -628,8 +628,8 @@ namespace WKRace.Mod
                     {
                         _nextRetry = Time.unscaledTime + RetryInterval;
                         // The result is sent again every 2 s until the match result moves the
-                        // phase to Done.
-                        if (s.Died) { SendDied(s); } else { SendFinish(s); }
+                        // phase to Done. A run ended with the end-run key has none to send.
+                        if (s.Died) { SendDied(s); } else if (s.MyFinishMs >= 0) { SendFinish(s); }
                     }
                     break;
                 case RacePhase.Done:

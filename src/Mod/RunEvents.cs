@@ -273,8 +273,14 @@ internal static class RunEvents
                     return false;
                 }
 
+                // hasRun is set as a local entry sets it, so the zone does not fire again.
                 if (zone.active && (EventZoneHasRun == null || !EventZoneHasRun(zone)))
                 {
+                    if (EventZoneHasRun != null)
+                    {
+                        EventZoneHasRun(zone) = true;
+                    }
+
                     zone.enterEvent?.Invoke(local);
                 }
 

@@ -118,12 +118,13 @@ internal static class SpawnSeeding
 
     // Whether this method rolls, found by looking at what it calls: Unity's random or one of
     // the spawn tables' rolls, directly or through a helper of its own type up to three calls
-    // deep. `cache` stops a method that calls itself from looping.
+    // deep. `cache` stops a method that calls itself from looping; it keeps a helper's false only
+    // from a scan of its own, since one cut off by depth or a cycle may not hold for another caller.
     private static bool Rolls(System.Reflection.MethodBase method,
         Dictionary<System.Reflection.MethodBase, bool> cache, int depth)
     {
         if (cache.TryGetValue(method, out var known)) return known;
-        cache[method] = false;                 // break cycles, and don't rescan a helper twice
+        cache[method] = false;                 // break cycles while this method is scanned
         bool result = false;
 
         List<HarmonyLib.CodeInstruction> code;
@@ -153,7 +154,8 @@ internal static class SpawnSeeding
             if (Rolls(callee, cache, depth + 1)) { result = true; break; }
         }
         // This replaces the provisional false written on entry.
-        cache[method] = result;
+        if (result || depth == 0) cache[method] = result;
+        else cache.Remove(method);
         return result;
     }
 

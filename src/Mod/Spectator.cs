@@ -193,8 +193,11 @@ internal sealed class Spectator
         if (player == null) return;
         try
         {
-            // Put the camera back, then give the body back its normal state.
+            // Put the camera back, then give the body back its normal state and the colliders
+            // LateTick turned off.
             player.camTransform.localPosition = _camRest;
+            if (player.cCon != null) player.cCon.enabled = true;
+            if (player.capsuleCollider != null) player.capsuleCollider.enabled = true;
             player.noclip = false;
             player.SetGodMode(false);
             player.UnLock();

@@ -31,7 +31,7 @@ namespace WKRace.Protocol
             return char.ToUpperInvariant(text[0]) + text.Substring(1);
         }
 
-        public static string Mode(MatchMode mode) => mode == MatchMode.Party ? "Party" : "1v1";
+        public static string Mode(MatchMode mode) => mode == MatchMode.Party ? "Party" : mode == MatchMode.Solo ? "Solo" : "1v1";
     }
 
     public sealed class ServerStatus : Message

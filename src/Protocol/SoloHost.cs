@@ -89,7 +89,7 @@ namespace WKRace.Protocol
                 GraceSeconds = 60,
                 Ranked = ranked,
                 Rules = (rules & MatchRules.Ranked),
-                Mode = ranked ? MatchMode.Solo : MatchMode.Duel,
+                Mode = MatchMode.Solo,
                 YourRacer = 1, PlayerCount = 2, ReadySeconds = 0,
                 Segment = summit != null ? segment : (byte)0
             };

@@ -853,6 +853,7 @@ namespace WKRace.Server
             }
             RemoveFromQueue(player);
             LeaveLobby(player, null);
+            StopWatchingLobby(player);
             uint id;
             // A random id from 1 up to int.MaxValue, with bit 31 set at random to cover the upper
             // half of uint; ids are never 0 and never repeat an open lobby.
