@@ -179,7 +179,7 @@ internal static class MenuWalk
                 Wait(4f);
                 Shot("spectate-3-third-person");
                 Do(() => Plugin.Log.LogInfo("WKSR menu test: spectating "
-                    + RaceController.Current.Spectating.WatchedName + " at "
+                    + RaceController.Current.Spectating?.WatchedName + " at "
                     + ENT_Player.playerObject.transform.position));
                 Wait(6f);
                 Shot("spectate-4-later");
@@ -245,7 +245,7 @@ internal static class MenuWalk
                 Wait(4f);
                 Shot("death-2-spectating");
                 Do(() => Plugin.Log.LogInfo("WKSR menu test: spectating "
-                    + RaceController.Current.Spectating.WatchedName + " at "
+                    + RaceController.Current.Spectating?.WatchedName + " at "
                     + ENT_Player.playerObject.transform.position));
                 Until("the end of the match", 120f, () => RaceController.Current.Spectating == null);
                 Wait(3f);
