@@ -297,7 +297,7 @@ namespace WKRace.Lobbies
                 return false;
             }
             var join = message as ChatJoin;
-            return join == null || join.Room != 1;
+            return join == null || join.Room != ChatRooms.Global;
         }
 
         internal void ForgetPeer(SteamPeer peer)
@@ -306,7 +306,7 @@ namespace WKRace.Lobbies
         }
 
         /// <summary>
-        /// Steps: take the first 16 bytes of SHA-256 of a prefixed Steam id, so the same Steam
+        /// Takes the first 16 bytes of SHA-256 of a prefixed Steam id, so the same Steam
         /// account always gets the same Guid.
         /// </summary>
         public static Guid SteamPlayerId(ulong steamId)
@@ -321,7 +321,7 @@ namespace WKRace.Lobbies
         public static byte[] SteamToken(ulong steamId)
         {
             byte[] h = Hash("wksr-steam-token:" + steamId);
-            byte[] t = new byte[32];
+            byte[] t = new byte[ProtocolConstants.TokenLength];
             Buffer.BlockCopy(h, 0, t, 0, Math.Min(h.Length, t.Length));
             return t;
         }
@@ -399,7 +399,7 @@ namespace WKRace.Lobbies
 
         public override void OnMessage(Connection connection, NetIdentity identity, nint data, int size, long messageNum, long recvTime, int channel)
         {
-            if (size <= 0 || size > 2048)
+            if (size <= 0 || size > ProtocolConstants.MaxFrameSize)
             {
                 return;
             }
@@ -592,7 +592,7 @@ namespace WKRace.Lobbies
         private readonly TcpClient _client;
         private readonly Stream _stream;
         private volatile bool _closed;
-        private readonly object _write = new object();
+        private readonly object _writeLock = new object();
 
         public TcpTestConnection(LobbyHost host, TcpClient client)
         {
@@ -638,7 +638,7 @@ namespace WKRace.Lobbies
             try
             {
                 // Writes come from the host thread; the lock keeps whole frames from interleaving.
-                lock (_write)
+                lock (_writeLock)
                 {
                     FrameIO.WriteFrame(_stream, MessageCodec.Encode(message));
                 }

@@ -9,7 +9,7 @@ using WKRace.Server;
 namespace WKRace.Lobbies
 {
     /// <summary>
-    /// A joined lobby's connection through Steam. Pollster, not a Facepunch callback: the game owns the frame loop, so
+    /// A joined lobby's connection through Steam. Polled, not driven by Facepunch callbacks: the game owns the frame loop, so
     /// the network thread spins the socket itself.
     /// </summary>
     internal sealed class SteamHostLink : IServerLink
@@ -21,7 +21,7 @@ namespace WKRace.Lobbies
         private const int PingIntervalMs = 2000;
         private const int ConnectTimeoutMs = 15000;
         /// <summary>
-        /// Steam id of the lobby host, cast to SteamId for the relay connect.
+        /// Steam id of the lobby host, converted to SteamId for the relay connect.
         /// </summary>
         private readonly ulong _hostId;
         private readonly Func<ClientHello> _hello;
@@ -81,12 +81,12 @@ namespace WKRace.Lobbies
             while (!_stop)
             {
                 Raise(LinkState.Connecting, "");
-                bool completedOnce = false;
+                bool connected = false;
                 string reason;
                 HostConnection link = null;
                 try
                 {
-                    link = SteamNetworkingSockets.ConnectRelay<HostConnection>((SteamId)_hostId, LobbyHost.VirtualPort);
+                    link = SteamNetworkingSockets.ConnectRelay<HostConnection>(_hostId, LobbyHost.VirtualPort);
                     link.Link = this;
                     _current = link;
 
@@ -100,7 +100,7 @@ namespace WKRace.Lobbies
                     }
                     if (link.Connected && !_stop)
                     {
-                        completedOnce = true;
+                        connected = true;
                         // The hello must be the first message on a new connection; it is built
                         // fresh each attempt by the supplied function.
                         Send(_hello());
@@ -142,7 +142,7 @@ namespace WKRace.Lobbies
                 Raise(LinkState.Disconnected, reason);
                 // Backoff: one failure waits 2 s, two wait 4 s, three or more would be 8 s but are
                 // capped at 5 s; after a connection that completed the wait is 1 s.
-                failures = completedOnce ? 0 : failures + 1;
+                failures = connected ? 0 : failures + 1;
                 int wait = Math.Min(5000, 1000 << Math.Min(failures, 3));
                 // Waits in 100 ms slices so Stop is honoured within about a tenth of a second.
                 for (int waited = 0; waited < wait && !_stop; waited += 100)
@@ -201,7 +201,7 @@ namespace WKRace.Lobbies
         public override void OnMessage(nint data, int size, long messageNum, long recvTime, int channel)
         {
             // Messages outside 1 to 2048 bytes are dropped before copying out of native memory.
-            if (size <= 0 || size > 2048)
+            if (size <= 0 || size > ProtocolConstants.MaxFrameSize)
             {
                 return;
             }
