@@ -84,7 +84,7 @@ namespace WKRace.Protocol
             {
                 w.WriteInt32(row.Rank);
                 // Names are capped at 24 characters.
-                w.WriteString(row.Name ?? "", 24);
+                w.WriteString(row.Name ?? "", ProtocolConstants.MaxNameLength);
                 w.WriteInt32(row.Value);
                 w.WriteString(row.Detail ?? "", BoardRow.MaxDetailLength);
                 // Bit 1 is Replay and bit 2 is You, so a row with both set sends 3. The reader
@@ -108,7 +108,7 @@ namespace WKRace.Protocol
             if (n > BoardRequest.MaxRows) throw new ProtocolException("Too many board rows");
             for (int i = 0; i < n; i++)
             {
-                var row = new BoardRow { Rank = r.ReadInt32(), Name = r.ReadString(24), Value = r.ReadInt32(), Detail = r.ReadString(BoardRow.MaxDetailLength) };
+                var row = new BoardRow { Rank = r.ReadInt32(), Name = r.ReadString(ProtocolConstants.MaxNameLength), Value = r.ReadInt32(), Detail = r.ReadString(BoardRow.MaxDetailLength) };
                 var flags = r.ReadByte();
                 row.Replay = (flags & 1) != 0;
                 row.You = (flags & 2) != 0;

@@ -108,7 +108,7 @@ namespace WKRace.Protocol
                 var e = Entries[i];
                 w.WriteUInt32(e.LobbyId);
                 // Host names are capped at 24 characters.
-                w.WriteString(e.Host, 24);
+                w.WriteString(e.Host, ProtocolConstants.MaxNameLength);
                 w.WriteByte((byte)e.Mode);
                 w.WriteByte((byte)e.Rules);
                 w.WriteByte(e.Members);
@@ -131,9 +131,9 @@ namespace WKRace.Protocol
                 m.Entries.Add(new LobbyListEntry
                 {
                     LobbyId = r.ReadUInt32(),
-                    Host = r.ReadString(24),
+                    Host = r.ReadString(ProtocolConstants.MaxNameLength),
                     Mode = ProtocolChecks.LobbyMode(r.ReadByte()),
-                    Rules = (MatchRules)(byte)(r.ReadByte() & 15),
+                    Rules = (MatchRules)(r.ReadByte() & 15),
                     Members = r.ReadByte(),
                     MaxPlayers = r.ReadByte(),
                     Racing = r.ReadBool(),

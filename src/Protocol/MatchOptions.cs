@@ -182,9 +182,9 @@ namespace WKRace.Protocol
 
         public override MessageType Type => MessageType.SteamLinkUrl;
 
-        public override void Write(PacketWriter w) { w.WriteString(Url, 1500); }
+        public override void Write(PacketWriter w) { w.WriteString(Url, ProtocolConstants.MaxUrlLength); }
 
-        public static SteamLinkUrl Read(PacketReader r) => new SteamLinkUrl { Url = r.ReadString(1500) };
+        public static SteamLinkUrl Read(PacketReader r) => new SteamLinkUrl { Url = r.ReadString(ProtocolConstants.MaxUrlLength) };
     }
 
     public sealed class SteamLinkResult : Message
@@ -203,14 +203,14 @@ namespace WKRace.Protocol
         public override void Write(PacketWriter w)
         {
             w.WriteBool(Ok);
-            w.WriteString(Message, 200);
+            w.WriteString(Message, ProtocolConstants.MaxTextLength);
             w.WriteGuid(PlayerId);
             // The token is either absent or exactly 32 bytes; a presence flag is written before
             // it.
-            if (Token.Length != 0 && Token.Length != 32) throw new ProtocolException("Bad token length");
+            if (Token.Length != 0 && Token.Length != ProtocolConstants.TokenLength) throw new ProtocolException("Bad token length");
             w.WriteBool(Token.Length != 0);
-            if (Token.Length != 0) w.WriteFixedBytes(Token, 32);
-            w.WriteString(Name, 24);
+            if (Token.Length != 0) w.WriteFixedBytes(Token, ProtocolConstants.TokenLength);
+            w.WriteString(Name, ProtocolConstants.MaxNameLength);
             w.WriteInt32(Rating);
             w.WriteInt32(Wins);
             w.WriteInt32(Losses);
@@ -219,10 +219,10 @@ namespace WKRace.Protocol
         public static SteamLinkResult Read(PacketReader r) => new SteamLinkResult
         {
             Ok = r.ReadBool(),
-            Message = r.ReadString(200),
+            Message = r.ReadString(ProtocolConstants.MaxTextLength),
             PlayerId = r.ReadGuid(),
-            Token = r.ReadBool() ? r.ReadFixedBytes(32) : new byte[0],
-            Name = r.ReadString(24),
+            Token = r.ReadBool() ? r.ReadFixedBytes(ProtocolConstants.TokenLength) : new byte[0],
+            Name = r.ReadString(ProtocolConstants.MaxNameLength),
             Rating = r.ReadInt32(),
             Wins = r.ReadInt32(),
             Losses = r.ReadInt32()

@@ -53,13 +53,13 @@ namespace WKRace.Protocol
         {
             // Room comes after the text, so it sits at an offset that depends on the text's
             // length.
-            w.WriteString(Text, 500);
+            w.WriteString(Text, ProtocolConstants.MaxChatLength);
             w.WriteByte(Room);
         }
 
         public static ChatSend Read(PacketReader r) => new ChatSend
         {
-            Text = r.ReadString(500),
+            Text = r.ReadString(ProtocolConstants.MaxChatLength),
             Room = r.ReadByte()
         };
     }
@@ -90,8 +90,8 @@ namespace WKRace.Protocol
 
         public override void Write(PacketWriter w)
         {
-            w.WriteString(From, 24);
-            w.WriteString(Text, 500);
+            w.WriteString(From, ProtocolConstants.MaxNameLength);
+            w.WriteString(Text, ProtocolConstants.MaxChatLength);
             w.WriteBool(System);
             w.WriteByte(Room);
             // SentUnixMs is a full 8 bytes, so it holds Unix milliseconds without wrapping.
@@ -106,8 +106,8 @@ namespace WKRace.Protocol
         /// </summary>
         public static ChatMessage Read(PacketReader r) => new ChatMessage
         {
-            From = r.ReadString(24),
-            Text = r.ReadString(500),
+            From = r.ReadString(ProtocolConstants.MaxNameLength),
+            Text = r.ReadString(ProtocolConstants.MaxChatLength),
             System = r.ReadBool(),
             Room = r.ReadByte(),
             SentUnixMs = r.ReadInt64(),

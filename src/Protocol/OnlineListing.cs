@@ -16,7 +16,7 @@ namespace WKRace.Protocol
         public override void Write(PacketWriter w)
         {
             w.WriteByte(Room);
-            w.WriteString(From, 24);
+            w.WriteString(From, ProtocolConstants.MaxNameLength);
             w.WriteBool(Typing);
         }
 
@@ -25,7 +25,7 @@ namespace WKRace.Protocol
             return new ChatTypingNote
             {
                 Room = r.ReadByte(),
-                From = r.ReadString(24),
+                From = r.ReadString(ProtocolConstants.MaxNameLength),
                 Typing = r.ReadBool()
             };
         }
@@ -86,7 +86,7 @@ namespace WKRace.Protocol
             {
                 var entry = Entries[i];
                 w.WriteUInt32(entry.Tag);
-                w.WriteString(entry.Name, 24);
+                w.WriteString(entry.Name, ProtocolConstants.MaxNameLength);
                 w.WriteByte((byte)entry.Activity);
                 w.WriteUInt32(entry.LobbyId);
                 w.WriteBool(entry.Watchable);
@@ -111,7 +111,7 @@ namespace WKRace.Protocol
                 list.Entries.Add(new OnlineEntry
                 {
                     Tag = r.ReadUInt32(),
-                    Name = r.ReadString(24),
+                    Name = r.ReadString(ProtocolConstants.MaxNameLength),
                     Activity = ActivityOf(r.ReadByte()),
                     LobbyId = r.ReadUInt32(),
                     Watchable = r.ReadBool(),
@@ -177,7 +177,7 @@ namespace WKRace.Protocol
         {
             w.WriteUInt32(Tag);
             w.WriteBool(Found);
-            w.WriteString(Name, 24);
+            w.WriteString(Name, ProtocolConstants.MaxNameLength);
             w.WriteInt32(Rating);
             w.WriteInt32(Wins);
             w.WriteInt32(Losses);
@@ -201,7 +201,7 @@ namespace WKRace.Protocol
             {
                 Tag = r.ReadUInt32(),
                 Found = r.ReadBool(),
-                Name = r.ReadString(24),
+                Name = r.ReadString(ProtocolConstants.MaxNameLength),
                 Rating = r.ReadInt32(),
                 Wins = r.ReadInt32(),
                 Losses = r.ReadInt32(),

@@ -18,12 +18,12 @@ namespace WKRace.Protocol
         public override void Write(PacketWriter w)
         {
             w.WriteGuid(MatchId);
-            BanLists.Write(w, Pool, 48);
+            BanLists.Write(w, Pool, ProtocolConstants.MaxItemNameLength);
         }
 
         public static BanReady Read(PacketReader r)
         {
-            return new BanReady { MatchId = r.ReadGuid(), Pool = BanLists.Read(r, 48) };
+            return new BanReady { MatchId = r.ReadGuid(), Pool = BanLists.Read(r, ProtocolConstants.MaxItemNameLength) };
         }
     }
 
@@ -39,12 +39,12 @@ namespace WKRace.Protocol
         public override void Write(PacketWriter w)
         {
             w.WriteGuid(MatchId);
-            w.WriteString(Item, 48);
+            w.WriteString(Item, ProtocolConstants.MaxItemNameLength);
         }
 
         public static BanPick Read(PacketReader r)
         {
-            return new BanPick { MatchId = r.ReadGuid(), Item = r.ReadString(48) };
+            return new BanPick { MatchId = r.ReadGuid(), Item = r.ReadString(ProtocolConstants.MaxItemNameLength) };
         }
     }
 
@@ -67,12 +67,12 @@ namespace WKRace.Protocol
         public override void Write(PacketWriter w)
         {
             w.WriteGuid(MatchId);
-            BanLists.Write(w, Pool, 48);
-            BanLists.Write(w, Banned, 48);
+            BanLists.Write(w, Pool, ProtocolConstants.MaxItemNameLength);
+            BanLists.Write(w, Banned, ProtocolConstants.MaxItemNameLength);
             // Names are capped at 24 characters here, against 48 for pool items, and the reader
             // must use the same caps in the same order.
-            BanLists.Write(w, BannedBy, 24);
-            w.WriteString(TurnName, 24);
+            BanLists.Write(w, BannedBy, ProtocolConstants.MaxNameLength);
+            w.WriteString(TurnName, ProtocolConstants.MaxNameLength);
             w.WriteBool(YourTurn);
             w.WriteInt32(SecondsLeft);
             w.WriteBool(Done);
@@ -82,10 +82,10 @@ namespace WKRace.Protocol
         {
             var state = new BanState();
             state.MatchId = r.ReadGuid();
-            state.Pool = BanLists.Read(r, 48);
-            state.Banned = BanLists.Read(r, 48);
-            state.BannedBy = BanLists.Read(r, 24);
-            state.TurnName = r.ReadString(24);
+            state.Pool = BanLists.Read(r, ProtocolConstants.MaxItemNameLength);
+            state.Banned = BanLists.Read(r, ProtocolConstants.MaxItemNameLength);
+            state.BannedBy = BanLists.Read(r, ProtocolConstants.MaxNameLength);
+            state.TurnName = r.ReadString(ProtocolConstants.MaxNameLength);
             state.YourTurn = r.ReadBool();
             state.SecondsLeft = r.ReadInt32();
             state.Done = r.ReadBool();
@@ -105,11 +105,11 @@ namespace WKRace.Protocol
     internal static class BanLists
     {
         /// <summary>Up to sixteen strings, preceded by their count.</summary>
-        public static void Write(PacketWriter w, List<string> items, int maxChars = 48)
+        public static void Write(PacketWriter w, List<string> items, int maxChars = ProtocolConstants.MaxItemNameLength)
         {
             int count = items == null ? 0 : items.Count;
             // Checked before the cast so a count above 255 can never wrap into a small byte.
-            if (count > 16)
+            if (count > ProtocolConstants.MaxBanPool)
             {
                 throw new ProtocolException("Too many items");
             }
@@ -120,12 +120,12 @@ namespace WKRace.Protocol
             }
         }
 
-        public static List<string> Read(PacketReader r, int maxChars = 48)
+        public static List<string> Read(PacketReader r, int maxChars = ProtocolConstants.MaxItemNameLength)
         {
             int count = r.ReadByte();
             // The reader keeps the writer's limit, so a message claiming up to 255 items is
             // refused before anything is allocated.
-            if (count > 16)
+            if (count > ProtocolConstants.MaxBanPool)
             {
                 throw new ProtocolException("Too many items");
             }
@@ -167,7 +167,7 @@ namespace WKRace.Protocol
         }
 
         public Guid PlayerId;
-        public byte[] Token = new byte[32];
+        public byte[] Token = new byte[ProtocolConstants.TokenLength];
         public string Title = "";
         public string Description = "";
         public string Contact = "";
@@ -180,7 +180,7 @@ namespace WKRace.Protocol
             var w = new PacketWriter(64 * 1024);
             w.WriteByte(FormatVersion);
             w.WriteGuid(PlayerId);
-            w.WriteFixedBytes(Token, 32);
+            w.WriteFixedBytes(Token, ProtocolConstants.TokenLength);
             w.WriteString(Title, MaxTitle);
             w.WriteString(Description, MaxDescription);
             w.WriteString(Contact, MaxContact);
@@ -207,7 +207,7 @@ namespace WKRace.Protocol
             var report = new BugReport
             {
                 PlayerId = r.ReadGuid(),
-                Token = r.ReadFixedBytes(32),
+                Token = r.ReadFixedBytes(ProtocolConstants.TokenLength),
                 Title = r.ReadString(MaxTitle),
                 Description = r.ReadString(MaxDescription),
                 Contact = r.ReadString(MaxContact),
@@ -471,7 +471,7 @@ namespace WKRace.Protocol
         {
             host = null;
             // 47600 is the port used when none is given.
-            port = 47600;
+            port = ProtocolConstants.DefaultServerPort;
             if (string.IsNullOrWhiteSpace(text))
             {
                 return false;
@@ -511,7 +511,7 @@ namespace WKRace.Protocol
         /// <summary>A few bits of FNV, enough to catch a mistyped character; not a secret.</summary>
         private static byte Check(byte[] data, int length)
         {
-            uint hash = 2166136261u;
+            uint hash = Fnv1a.Offset;
             for (int i = 0; i < length; ++i)
             {
                 hash = unchecked((hash ^ data[i]) * 16777619u);

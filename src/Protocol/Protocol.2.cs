@@ -58,8 +58,8 @@ namespace WKRace.Protocol
             w.WriteInt32(RaceTimeMs);
             // The writer cuts Cause to 32 characters and Text to 64. The reader applies the same
             // caps, so a longer value is shortened on send rather than rejected on receipt.
-            w.WriteString(Cause, 32);
-            w.WriteString(Text, 64);
+            w.WriteString(Cause, ProtocolConstants.MaxDeathCauseLength);
+            w.WriteString(Text, ProtocolConstants.MaxDeathTextLength);
         }
 
         public static PlayerDied Read(PacketReader r)
@@ -67,8 +67,8 @@ namespace WKRace.Protocol
             PlayerDied m = new PlayerDied();
             m.Attempt = r.ReadInt32();
             m.RaceTimeMs = r.ReadInt32();
-            m.Cause = r.ReadString(32);
-            m.Text = r.ReadString(64);
+            m.Cause = r.ReadString(ProtocolConstants.MaxDeathCauseLength);
+            m.Text = r.ReadString(ProtocolConstants.MaxDeathTextLength);
             return m;
         }
     }
@@ -128,7 +128,7 @@ namespace WKRace.Protocol
             w.WriteInt32(NewRating);
             // The 200-character cap here must match the ReadString(200) in Read, or the receiver
             // will reject a long reason.
-            w.WriteString(Reason, 200);
+            w.WriteString(Reason, ProtocolConstants.MaxTextLength);
             w.WriteByte((byte)End);
             // Place goes out as one byte, and Read takes it back as 0 to 255.
             w.WriteByte((byte)Place);
@@ -149,7 +149,7 @@ namespace WKRace.Protocol
             m.OpponentTimeMs = r.ReadInt32();
             m.OldRating = r.ReadInt32();
             m.NewRating = r.ReadInt32();
-            m.Reason = r.ReadString(200);
+            m.Reason = r.ReadString(ProtocolConstants.MaxTextLength);
             m.End = (MatchEnd)r.ReadByte();
             m.Place = r.ReadByte();
             m.Standings = Standing.ReadList(r);
@@ -249,7 +249,7 @@ namespace WKRace.Protocol
         /// The default 10 is the protocol version this build announces unless a caller overwrites
         /// it.
         /// </summary>
-        public int ProtocolVersion = 10;
+        public int ProtocolVersion = ProtocolConstants.ProtocolVersion;
 
         /// <summary>This client's own version.</summary>
         public string ModVersion = "";
@@ -293,18 +293,18 @@ namespace WKRace.Protocol
             w.WriteByte((byte)Phase);
             // Player names are capped at 24 characters here, as they are in the lobby, roster and
             // standings lists.
-            w.WriteString(PlayerName, 24);
+            w.WriteString(PlayerName, ProtocolConstants.MaxNameLength);
             w.WriteInt32(Rating);
-            w.WriteString(Info, 200);
+            w.WriteString(Info, ProtocolConstants.MaxTextLength);
         }
 
         public static ClientStatus Read(PacketReader r)
         {
             ClientStatus m = new ClientStatus();
             m.Phase = (ClientPhase)r.ReadByte();
-            m.PlayerName = r.ReadString(24);
+            m.PlayerName = r.ReadString(ProtocolConstants.MaxNameLength);
             m.Rating = r.ReadInt32();
-            m.Info = r.ReadString(200);
+            m.Info = r.ReadString(ProtocolConstants.MaxTextLength);
             return m;
         }
     }
@@ -325,7 +325,7 @@ namespace WKRace.Protocol
         public override void Write(PacketWriter w)
         {
             w.WriteGuid(MatchId);
-            w.WriteString(Reason, 200);
+            w.WriteString(Reason, ProtocolConstants.MaxTextLength);
             w.WriteInt32(SecondsLeft);
             // RaceTimeMs keeps its -1 default on the wire, so a receiver sees -1 when the sender
             // never set it.
@@ -336,7 +336,7 @@ namespace WKRace.Protocol
         {
             RacePaused m = new RacePaused();
             m.MatchId = r.ReadGuid();
-            m.Reason = r.ReadString(200);
+            m.Reason = r.ReadString(ProtocolConstants.MaxTextLength);
             m.SecondsLeft = r.ReadInt32();
             m.RaceTimeMs = r.ReadInt32();
             return m;
@@ -537,13 +537,13 @@ namespace WKRace.Protocol
             // This is ceiling division. 10 mods give (10 + 3) / 4 = 3 parts holding 4, 4 and 2
             // mods. 200 mods are cut to 128, giving 32 parts. An empty list still gives one part
             // with no mods, so the receiver learns the list is empty.
-            int parts_ = total == 0 ? 1 : (total + MaxPerPart - 1) / MaxPerPart;
-            for (int p = 0; p < parts_; p++)
+            int partCount = total == 0 ? 1 : (total + MaxPerPart - 1) / MaxPerPart;
+            for (int p = 0; p < partCount; p++)
             {
                 LoadedMods part = new LoadedMods();
                 part.Part = (byte)p;
-                // parts_ is at most 32 here, so the byte casts never wrap.
-                part.Parts = (byte)parts_;
+                // partCount is at most 32 here, so the byte casts never wrap.
+                part.Parts = (byte)partCount;
                 part.Cut = cut;
                 // The i < total bound makes the last part stop short instead of reading past the
                 // kept entries.
@@ -1065,11 +1065,11 @@ namespace WKRace.Protocol
 
             // The cap of 15 matches the Count(r, 15) in Read. The writer throws before the count
             // byte is written, so the reader never sees an oversized list.
-            if (Members.Count > 15) throw new ProtocolException("Too many lobby members");
+            if (Members.Count > ProtocolConstants.MaxPartyPlayers) throw new ProtocolException("Too many lobby members");
             w.WriteByte((Byte)Members.Count);
             foreach (LobbyMember m in Members)
             {
-                w.WriteString(m.Name, 24);
+                w.WriteString(m.Name, ProtocolConstants.MaxNameLength);
                 w.WriteInt32(m.Rating);
                 w.WriteBool(m.Host);
                 w.WriteBool(m.Racing);
@@ -1097,11 +1097,11 @@ namespace WKRace.Protocol
             m.ExpiresInSeconds = r.ReadInt32();
             m.AllowUnapproved = r.ReadBool();
 
-            int count = ProtocolChecks.Count(r, 15);
+            int count = ProtocolChecks.Count(r, ProtocolConstants.MaxPartyPlayers);
             for (int i = 0; i < count; i++)
             {
                 LobbyMember member = new LobbyMember();
-                member.Name = r.ReadString(24);
+                member.Name = r.ReadString(ProtocolConstants.MaxNameLength);
                 member.Rating = r.ReadInt32();
                 member.Host = r.ReadBool();
                 member.Racing = r.ReadBool();
@@ -1174,12 +1174,12 @@ namespace WKRace.Protocol
             w.WriteByte(YourRacer);
             w.WriteInt32(ReadySecondsLeft);
             // The cap of 15 matches the Count(r, 15) in Read.
-            if (Racers.Count > 15) throw new ProtocolException("Too many players");
+            if (Racers.Count > ProtocolConstants.MaxPartyPlayers) throw new ProtocolException("Too many players");
             w.WriteByte((Byte)Racers.Count);
             foreach (RosterEntry r in Racers)
             {
                 w.WriteByte(r.Racer);
-                w.WriteString(r.Name, 24);
+                w.WriteString(r.Name, ProtocolConstants.MaxNameLength);
                 w.WriteInt32(r.Rating);
                 w.WriteByte((Byte)r.Status);
                 w.WriteInt32(r.TimeMs);
@@ -1192,12 +1192,12 @@ namespace WKRace.Protocol
             m.MatchId = r.ReadGuid();
             m.YourRacer = r.ReadByte();
             m.ReadySecondsLeft = r.ReadInt32();
-            int count = ProtocolChecks.Count(r, 15);
+            int count = ProtocolChecks.Count(r, ProtocolConstants.MaxPartyPlayers);
             for (int i = 0; i < count; i++)
             {
                 RosterEntry e = new RosterEntry();
                 e.Racer = r.ReadByte();
-                e.Name = r.ReadString(24);
+                e.Name = r.ReadString(ProtocolConstants.MaxNameLength);
                 e.Rating = r.ReadInt32();
                 e.Status = ProtocolChecks.Status(r.ReadByte());
                 e.TimeMs = r.ReadInt32();
@@ -1238,37 +1238,37 @@ namespace WKRace.Protocol
             // A null list is written as zero standings, and ReadList then returns an empty list,
             // not null.
             int count = list == null ? 0 : list.Count;
-            if (count > 15) throw new ProtocolException("Too many standings");
+            if (count > ProtocolConstants.MaxPartyPlayers) throw new ProtocolException("Too many standings");
             w.WriteByte((Byte)count);
             for (int i = 0; i < count; i++)
             {
                 Standing s = list[i];
                 w.WriteByte(s.Racer);
-                w.WriteString(s.Name, 24);
+                w.WriteString(s.Name, ProtocolConstants.MaxNameLength);
                 // Place is one byte on the wire, unlike its Int32 field.
                 w.WriteByte((Byte)s.Place);
                 w.WriteByte((Byte)s.Status);
                 w.WriteInt32(s.TimeMs);
                 w.WriteInt32(s.Levels);
-                w.WriteString(s.Note, 64);
+                w.WriteString(s.Note, ProtocolConstants.MaxDeathTextLength);
             }
         }
 
         internal static List<Standing> ReadList(PacketReader r)
         {
-            int count = ProtocolChecks.Count(r, 15);
+            int count = ProtocolChecks.Count(r, ProtocolConstants.MaxPartyPlayers);
             // count is already capped at 15, so the preallocation is bounded.
             var list = new List<Standing>(count);
             for (int i = 0; i < count; i++)
             {
                 Standing s = new Standing();
                 s.Racer = r.ReadByte();
-                s.Name = r.ReadString(24);
+                s.Name = r.ReadString(ProtocolConstants.MaxNameLength);
                 s.Place = r.ReadByte();
                 s.Status = ProtocolChecks.Status(r.ReadByte());
                 s.TimeMs = r.ReadInt32();
                 s.Levels = r.ReadInt32();
-                s.Note = r.ReadString(64);
+                s.Note = r.ReadString(ProtocolConstants.MaxDeathTextLength);
                 list.Add(s);
             }
             return list;

@@ -35,7 +35,7 @@ public sealed class WatchedLobby : Message
     public override void Write(PacketWriter w)
     {
         w.WriteUInt32(LobbyId);
-        w.WriteString(Host, 24);
+        w.WriteString(Host, ProtocolConstants.MaxNameLength);
         w.WriteByte((byte)Mode);
         w.WriteByte((byte)Rules);
         w.WriteByte(Segment);
@@ -44,31 +44,31 @@ public sealed class WatchedLobby : Message
         w.WriteUInt16(Spectators);
         // Unlike VoiceActivity, an oversized member list throws here instead of being truncated,
         // since a clipped roster would be misleading.
-        if (Members.Count > 15) throw new ProtocolException("Too many lobby members");
+        if (Members.Count > ProtocolConstants.MaxPartyPlayers) throw new ProtocolException("Too many lobby members");
         w.WriteByte((byte)Members.Count);
-        foreach (var m in Members) w.WriteString(m, 24);
+        foreach (var m in Members) w.WriteString(m, ProtocolConstants.MaxNameLength);
         w.WriteBool(Closed);
-        w.WriteString(Reason, 200);
+        w.WriteString(Reason, ProtocolConstants.MaxTextLength);
     }
     public static WatchedLobby Read(PacketReader r)
     {
         var m = new WatchedLobby
         {
             LobbyId = r.ReadUInt32(),
-            Host = r.ReadString(24),
+            Host = r.ReadString(ProtocolConstants.MaxNameLength),
             Mode = ProtocolChecks.LobbyMode(r.ReadByte()),
-            Rules = (MatchRules)(byte)(r.ReadByte() & 15),
+            Rules = (MatchRules)(r.ReadByte() & 15),
             Segment = r.ReadByte(),
             MaxPlayers = r.ReadByte(),
             Racing = r.ReadBool(),
             Spectators = r.ReadUInt16()
         };
         // Members are capped at 15 on read, the same limit Write checks.
-        int count = ProtocolChecks.Count(r, 15);
-        for (int i = 0; i < count; i++) m.Members.Add(r.ReadString(24));
+        int count = ProtocolChecks.Count(r, ProtocolConstants.MaxPartyPlayers);
+        for (int i = 0; i < count; i++) m.Members.Add(r.ReadString(ProtocolConstants.MaxNameLength));
         m.Closed = r.ReadBool();
         // Reason is read after Closed even when the lobby is open, so both fields always travel.
-        m.Reason = r.ReadString(200);
+        m.Reason = r.ReadString(ProtocolConstants.MaxTextLength);
         return m;
     }
 }

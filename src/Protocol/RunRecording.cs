@@ -123,8 +123,8 @@ namespace WKRace.Protocol
             int bans = Math.Min(Bans == null ? 0 : Bans.Count, MaxBans);
             w.WriteByte((byte)bans);
             for (int i = 0; i < bans; i++)
-                w.WriteString(Bans[i] ?? "", 48);
-            w.WriteString(Player ?? "", 24);
+                w.WriteString(Bans[i] ?? "", ProtocolConstants.MaxItemNameLength);
+            w.WriteString(Player ?? "", ProtocolConstants.MaxNameLength);
             w.WriteString(Version ?? "", 32);
             w.WriteByte((byte)Kind);
             w.WriteByte(Segment);
@@ -164,7 +164,7 @@ namespace WKRace.Protocol
             {
                 using (var mem = new MemoryStream(packed))
                 using (var deflate = new DeflateStream(mem, CompressionMode.Decompress))
-                using (var out_ = new MemoryStream())
+                using (var unpacked = new MemoryStream())
                 {
                     byte[] buffer = new byte[16 * 1024];
                     int n;
@@ -172,11 +172,11 @@ namespace WKRace.Protocol
                     {
                         // Checked before writing, so the output never passes maxBytes even by one
                         // chunk.
-                        if (out_.Length + n > maxBytes)
+                        if (unpacked.Length + n > maxBytes)
                             throw new ProtocolException("Replay too large");
-                        out_.Write(buffer, 0, n);
+                        unpacked.Write(buffer, 0, n);
                     }
-                    return FromBytes(out_.ToArray());
+                    return FromBytes(unpacked.ToArray());
                 }
             }
             catch (InvalidDataException ex)
@@ -211,13 +211,13 @@ namespace WKRace.Protocol
             if (version >= 4)
             {
                 // Only the low four bits of the stored int are kept as rules.
-                recording.Rules = (MatchRules)(byte)(r.ReadInt32() & 15);
+                recording.Rules = (MatchRules)(r.ReadInt32() & 15);
                 int bans = r.ReadByte();
                 if (bans > MaxBans)
                     throw new ProtocolException("Bad ban count");
                 for (int i = 0; i < bans; i++)
-                    recording.Bans.Add(r.ReadString(48));
-                recording.Player = r.ReadString(24);
+                    recording.Bans.Add(r.ReadString(ProtocolConstants.MaxItemNameLength));
+                recording.Player = r.ReadString(ProtocolConstants.MaxNameLength);
                 recording.Version = r.ReadString(32);
                 recording.Kind = (RunKind)r.ReadByte();
             }

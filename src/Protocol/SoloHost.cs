@@ -56,15 +56,14 @@ namespace WKRace.Protocol
             string bestName = null, byte segment = 0)
         {
             _ranked = ranked;
-            var summit = Segments.Find(segment);
+            var segmentInfo = Segments.Find(segment);
             // A segment that has no artifacts drops both the resumed bans and the ban rule, which
             // leaves nothing to ban.
-            if (summit != null && !summit.Artifacts)
+            if (segmentInfo != null && !segmentInfo.Artifacts)
             {
                 presetBans = null;
-                // The cast back to byte is needed because ~ on the enum produces an int-sized
-                // value; the mask clears only the ban bit.
-                rules &= (MatchRules)(byte)~MatchRules.ArtifactBans;
+                // The mask clears only the ban bit.
+                rules &= ~MatchRules.ArtifactBans;
             }
             if (presetBans != null)
             {
@@ -72,7 +71,7 @@ namespace WKRace.Protocol
                 rules |= MatchRules.ArtifactBans;
                 // Empty names and duplicates are dropped and at most 16 are kept, the same limits
                 // that apply to a pool reported by the client.
-                _presetBans = presetBans.Where(b => !string.IsNullOrEmpty(b)).Distinct().Take(16).ToList();
+                _presetBans = presetBans.Where(b => !string.IsNullOrEmpty(b)).Distinct().Take(ProtocolConstants.MaxBanPool).ToList();
             }
             _playerName = playerName ?? "";
             _rating = rating;
@@ -91,7 +90,7 @@ namespace WKRace.Protocol
                 Rules = (rules & MatchRules.Ranked),
                 Mode = MatchMode.Solo,
                 YourRacer = 1, PlayerCount = 2, ReadySeconds = 0,
-                Segment = summit != null ? segment : (byte)0
+                Segment = segmentInfo != null ? segment : (byte)0
             };
         }
 
@@ -175,7 +174,7 @@ namespace WKRace.Protocol
             // A second BanReady is ignored, so the pool cannot change partway through the ban
             // phase.
             if (_pool != null) return;
-            _pool = ready.Pool.Where(p => !string.IsNullOrEmpty(p)).Distinct().Take(16).ToList();
+            _pool = ready.Pool.Where(p => !string.IsNullOrEmpty(p)).Distinct().Take(ProtocolConstants.MaxBanPool).ToList();
             // If the pool is empty there is nothing to pick, and the ban phase finishes straight
             // away.
             if (_pool.Count == 0) { FinishBans(); return; }

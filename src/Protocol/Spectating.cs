@@ -59,9 +59,9 @@ namespace WKRace.Protocol
             w.WriteByte(Segment);
             w.WriteInt64(GoServerTimeMs);
             w.WriteByte(WatchRacer);
-            // At most 48 bans are written; Read has to use the same limit or the remaining fields
+            // Ban names are written at most 48 characters long; Read has to use the same limit or the remaining fields
             // will be read from the wrong offset.
-            BanLists.Write(w, Bans, 48);
+            BanLists.Write(w, Bans, ProtocolConstants.MaxItemNameLength);
             // Own comes last on the wire; the field order here and in Read must match exactly.
             w.WriteBool(Own);
         }
@@ -71,13 +71,13 @@ namespace WKRace.Protocol
             MatchId = r.ReadGuid(),
             Seed = r.ReadInt32(),
             Mode = (MatchMode)r.ReadByte(),
-            Rules = (MatchRules)(byte)(r.ReadByte() & 15),
+            Rules = (MatchRules)(r.ReadByte() & 15),
             Ranked = r.ReadBool(),
             Competitive = r.ReadBool(),
             Segment = r.ReadByte(),
             GoServerTimeMs = r.ReadInt64(),
             WatchRacer = r.ReadByte(),
-            Bans = BanLists.Read(r, 48),
+            Bans = BanLists.Read(r, ProtocolConstants.MaxItemNameLength),
             Own = r.ReadBool()
         };
     }
@@ -102,13 +102,13 @@ namespace WKRace.Protocol
         {
             w.WriteGuid(MatchId);
             // The reason is capped at 200 characters on both write and read.
-            w.WriteString(Reason, 200);
+            w.WriteString(Reason, ProtocolConstants.MaxTextLength);
         }
 
         public static SpectateEnd Read(PacketReader r) => new SpectateEnd
         {
             MatchId = r.ReadGuid(),
-            Reason = r.ReadString(200)
+            Reason = r.ReadString(ProtocolConstants.MaxTextLength)
         };
     }
 

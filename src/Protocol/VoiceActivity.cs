@@ -16,7 +16,7 @@ public sealed class VoiceActivity : Message
         w.WriteBool(Me);
         // Lists longer than 15 are cut to the first 15, the same limit Read enforces, so a written
         // message always reads back.
-        int count = Math.Min(Racers.Count, 15);
+        int count = Math.Min(Racers.Count, ProtocolConstants.MaxPartyPlayers);
         w.WriteByte((byte)count);
         for (int i = 0; i < count; i++) w.WriteByte(Racers[i]);
     }
@@ -25,7 +25,7 @@ public sealed class VoiceActivity : Message
         var m = new VoiceActivity { On = r.ReadBool(), Me = r.ReadBool() };
         // The racer count is read through ProtocolChecks with the same bound of 15 that Write
         // applies.
-        int count = ProtocolChecks.Count(r, 15);
+        int count = ProtocolChecks.Count(r, ProtocolConstants.MaxPartyPlayers);
         for (int i = 0; i < count; i++) m.Racers.Add(r.ReadByte());
         return m;
     }
