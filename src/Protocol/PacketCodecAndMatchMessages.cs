@@ -126,7 +126,7 @@ namespace WKRace.Protocol
             w.WriteInt32(OpponentTimeMs);
             w.WriteInt32(OldRating);
             w.WriteInt32(NewRating);
-            // The 200-character cap here must match the ReadString(200) in Read, or the receiver
+            // The 200-character cap here must match the ReadString in Read, or the receiver
             // will reject a long reason.
             w.WriteString(Reason, ProtocolConstants.MaxTextLength);
             w.WriteByte((byte)End);
@@ -1063,7 +1063,7 @@ namespace WKRace.Protocol
             w.WriteInt32(ExpiresInSeconds);
             w.WriteBool(AllowUnapproved);
 
-            // The cap of 15 matches the Count(r, 15) in Read. The writer throws before the count
+            // The cap of 15 matches the Count in Read. The writer throws before the count
             // byte is written, so the reader never sees an oversized list.
             if (Members.Count > ProtocolConstants.MaxPartyPlayers) throw new ProtocolException("Too many lobby members");
             w.WriteByte((Byte)Members.Count);
@@ -1173,16 +1173,16 @@ namespace WKRace.Protocol
             w.WriteGuid(MatchId);
             w.WriteByte(YourRacer);
             w.WriteInt32(ReadySecondsLeft);
-            // The cap of 15 matches the Count(r, 15) in Read.
+            // The cap of 15 matches the Count in Read.
             if (Racers.Count > ProtocolConstants.MaxPartyPlayers) throw new ProtocolException("Too many players");
             w.WriteByte((Byte)Racers.Count);
-            foreach (RosterEntry r in Racers)
+            foreach (RosterEntry entry in Racers)
             {
-                w.WriteByte(r.Racer);
-                w.WriteString(r.Name, ProtocolConstants.MaxNameLength);
-                w.WriteInt32(r.Rating);
-                w.WriteByte((Byte)r.Status);
-                w.WriteInt32(r.TimeMs);
+                w.WriteByte(entry.Racer);
+                w.WriteString(entry.Name, ProtocolConstants.MaxNameLength);
+                w.WriteInt32(entry.Rating);
+                w.WriteByte((Byte)entry.Status);
+                w.WriteInt32(entry.TimeMs);
             }
         }
 

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace WKRace.Protocol
 {
-    // Drives a solo run: ban phase, then a race against the stored best's replay. Pure, like MatchHost.
+    // Drives a solo run: ban phase, then a race against the stored best's replay. Pure: the clock and the sending are handed in.
     //
     // Clocks: the race starts at the host's clock when MatchStart is sent; the replay is paced by the game
     // clock the Mod reports. A reported race time is capped at three times the host's elapsed time plus a second.
