@@ -104,7 +104,7 @@ internal sealed class Lobby
     /// <summary>
     /// A party allows 15 members; every other mode is a head-to-head pair.
     /// </summary>
-    public int MaxPlayers => Mode == Protocol.MatchMode.Party ? 15 : 2;
+    public int MaxPlayers => Mode == Protocol.MatchMode.Party ? Protocol.ProtocolConstants.MaxPartyPlayers : 2;
     public bool AllowUnapproved;
     public bool LetLastFinish = true;
     public string GameBuild = "";

@@ -32,7 +32,7 @@ public static class NameSanitizer
                 lastWasSpace = true;
             }
             // The limit counts a trailing space, so after Trim the result can be 23 characters.
-            if (sb.Length >= 24) break;
+            if (sb.Length >= Protocol.ProtocolConstants.MaxNameLength) break;
         }
 
         string result = sb.ToString().Trim();

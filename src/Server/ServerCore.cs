@@ -59,8 +59,7 @@ namespace WKRace.Server
         const int DifferentWorldsBeforeSplit = 2;
 
         /// <summary>
-        /// The 1.5 s margin that MinGameMs and MaxGameMs add or take off, the same allowance
-        /// written out there as a literal.
+        /// The 1.5 s margin that MinGameMs and MaxGameMs add or take off.
         /// </summary>
         const int MaxLatencyAllowanceMs = 1500;
         const int SplitFutureToleranceMs = 1500;
@@ -494,12 +493,12 @@ namespace WKRace.Server
         {
             // Protocol version 10 is the only one accepted; older and newer clients get different
             // instructions.
-            if (hello.ProtocolVersion != 10)
+            if (hello.ProtocolVersion != ProtocolConstants.ProtocolVersion)
             {
                 conn.Send(new ErrorMessage(ErrorCode.VersionMismatch,
-                    hello.ProtocolVersion < 10
+                    hello.ProtocolVersion < ProtocolConstants.ProtocolVersion
                         ? "This server needs a newer WKSR. Update the WKRace mod in your mod manager (WKSR comes with it), then start the game again."
-                        : $"This WKSR is newer than the server (protocol {hello.ProtocolVersion}, the server speaks {10})."));
+                        : $"This WKSR is newer than the server (protocol {hello.ProtocolVersion}, the server speaks {ProtocolConstants.ProtocolVersion})."));
                 // The client still gets its message out; the refusal is marked separately from an orderly
                 // close so a later stray message from it is not answered as a protocol violation.
                 _refused.Add(conn);
@@ -654,9 +653,9 @@ namespace WKRace.Server
             for (int n = 2; n < 100000; n++)
             {
                 var suffix = " " + n;
-                var stem = name.Length + suffix.Length <= 24
+                var stem = name.Length + suffix.Length <= ProtocolConstants.MaxNameLength
                     ? name
-                    : name.Substring(0, 24 - suffix.Length).TrimEnd();
+                    : name.Substring(0, ProtocolConstants.MaxNameLength - suffix.Length).TrimEnd();
                 var candidate = stem + suffix;
                 if (_store.FindByName(candidate, self) == null) return candidate;
             }
@@ -1129,12 +1128,12 @@ namespace WKRace.Server
 
         // ------------------------------------------------------------------ matches
 
-        static long MinGameMs(long elapsed) => Math.Max(0, Math.Max(0, elapsed) * MinTimerPercent / 100 - 1500);
+        static long MinGameMs(long elapsed) => Math.Max(0, Math.Max(0, elapsed) * MinTimerPercent / 100 - MaxLatencyAllowanceMs);
         /// <summary>
         /// The highest game time accepted: three times elapsed plus 1.5 s. At 60 000 ms elapsed
         /// that is 181 500 ms.
         /// </summary>
-        static long MaxGameMs(long elapsed) => Math.Max(0, elapsed) * MaxTimerFactor + 1500;
+        static long MaxGameMs(long elapsed) => Math.Max(0, elapsed) * MaxTimerFactor + MaxLatencyAllowanceMs;
 
         Match CreateMatch(IList<Player> players, bool ranked, MatchMode mode, MatchRules rules, Lobby lobby,
             byte segment = 0)
@@ -1608,7 +1607,7 @@ namespace WKRace.Server
 
             long elapsed = match.RaceElapsed(_now());
             // Splits from an older attempt, or indices outside 0 to 1000, are dropped.
-            if (split.Attempt != slot.Attempt || split.Index < 0 || split.Index > 1000) return;
+            if (split.Attempt != slot.Attempt || split.Index < 0 || split.Index > ProtocolConstants.MaxSplitIndex) return;
             if (split.RaceTimeMs < 0 || split.RaceTimeMs > MaxGameMs(elapsed)) return;       // an impossible time
             split.Level = NameSanitizer.CleanLabel(split.Level);        // relayed verbatim to the other players
             split.Region = NameSanitizer.CleanLabel(split.Region);
@@ -1639,7 +1638,7 @@ namespace WKRace.Server
             var slot = match.SlotOf(player);
             if (!slot.Active) return;
             // Attempt numbers must only rise and are capped at 100 000.
-            if (attempt.Attempt <= slot.Attempt || attempt.Attempt > 100_000) return;
+            if (attempt.Attempt <= slot.Attempt || attempt.Attempt > ProtocolConstants.MaxAttempt) return;
             slot.Attempt = attempt.Attempt;
             slot.Splits.Clear();
             CountReset(player);
@@ -1720,8 +1719,7 @@ namespace WKRace.Server
 
             // When both have finished the race is decided now; otherwise the other side gets the
             // settle window.
-            var other2 = match.Other(slot);
-            if (other2.Finished)
+            if (match.Other(slot).Finished)
                 ResolveFinish(match);
             else if (match.Phase == MatchPhase.Running)
             {
@@ -1779,11 +1777,11 @@ namespace WKRace.Server
             slot.DeathText = DeathText.ForOthers(CleanDeathText(died.Text));
             if (match.Party) { OnPartyDeath(match, slot, died.RaceTimeMs); return; }
             slot.Died = true;
-            var killer = match.Other(slot);
+            var winner = match.Other(slot);
             // The survivor may keep running if the match allows it and their mod can.
-            bool lastOne = match.LetLastFinish && killer.Active
-                && killer.Player.Conn != null && BuildTag.AtLeast(killer.Player.ClientVersion, KeepRunningVersion);
-            Complete(match, killer, false,
+            bool lastOne = match.LetLastFinish && winner.Active
+                && winner.Player.Conn != null && BuildTag.AtLeast(winner.Player.ClientVersion, KeepRunningVersion);
+            Complete(match, winner, false,
                 $"{slot.Name}{(slot.DeathText.Length > 0 ? " died: " + slot.DeathText + "." : " died.")}",
                 MatchEnd.Death, keepRunning: lastOne);
         }
@@ -1797,7 +1795,7 @@ namespace WKRace.Server
             string cleaned = NameSanitizer.CleanLabel(raw ?? "").Trim();
             // Text made only of question marks is emptied, so the notice says plainly died.
             if (cleaned.Replace("?", "").Length == 0) cleaned = "";
-            return cleaned.Length > 64 ? cleaned.Substring(0, 64) : cleaned;
+            return cleaned.Length > ProtocolConstants.MaxDeathTextLength ? cleaned.Substring(0, ProtocolConstants.MaxDeathTextLength) : cleaned;
         }
 
         void Promote(Match match)
@@ -2380,8 +2378,8 @@ namespace WKRace.Server
             foreach (var raw in pool)
             {
                 // At most 16 items kept.
-                if (clean.Count >= 16) break;
-                if (string.IsNullOrEmpty(raw) || raw.Length > 48 || clean.Contains(raw)) continue;
+                if (clean.Count >= ProtocolConstants.MaxBanPool) break;
+                if (string.IsNullOrEmpty(raw) || raw.Length > ProtocolConstants.MaxItemNameLength || clean.Contains(raw)) continue;
                 if (!raw.All(c => (c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z') || (c >= '0' && c <= '9') || c == '_')) continue;
                 clean.Add(raw);
             }
@@ -2397,7 +2395,7 @@ namespace WKRace.Server
             var text = CleanChat(chat.Text);
             if (text.Length == 0) return;
             // Room 1 is Global, 0 the room the player is in.
-            bool global = chat.Room == 1;
+            bool global = chat.Room == ChatRooms.Global;
 
             IEnumerable<Player> recipients;
             // A null log means the line is not kept for later joiners.
@@ -2406,7 +2404,7 @@ namespace WKRace.Server
             {
                 if (!player.InGlobalChat)
                 {
-                    player.Send(new ChatMessage { System = true, Room = 1, Text = "You are not in the Global chat: add it with the + next to the chat tabs." });
+                    player.Send(new ChatMessage { System = true, Room = ChatRooms.Global, Text = "You are not in the Global chat: add it with the + next to the chat tabs." });
                     return;
                 }
                 recipients = _byConnection.Values.Where(p => p.InGlobalChat).ToList();
@@ -2461,7 +2459,7 @@ namespace WKRace.Server
                 tripped = times.Count >= limit;
             }
 
-            var line = new ChatMessage { From = player.Record.Name, Text = text, Room = global ? (byte)1 : (byte)0, SentUnixMs = now };
+            var line = new ChatMessage { From = player.Record.Name, Text = text, Room = global ? ChatRooms.Global : ChatRooms.Match, SentUnixMs = now };
             if (log != null)
             {
                 log.Add(line);
@@ -2489,32 +2487,32 @@ namespace WKRace.Server
             player.LastTypingMs = now;
             IEnumerable<Player> recipients;
             byte room;
-            if (typing.Room == 1)
+            if (typing.Room == ChatRooms.Global)
             {
                 if (!player.InGlobalChat) return;
                 recipients = _byConnection.Values.Where(p => p.InGlobalChat);
-                room = 1;
+                room = ChatRooms.Global;
             }
             else if (player.Match != null)
             {
                 // Watchers are in the room too.
                 recipients = player.Match.Slots.Select(s => s.Player).Concat(player.Match.Audience.Spectators).Distinct();
-                room = 0;
+                room = ChatRooms.Match;
             }
             else if (player.Watching is Audience watching)
             {
                 recipients = AudienceRoom(watching);
-                room = 0;
+                room = ChatRooms.Match;
             }
             else if (player.Lobby != null)
             {
                 recipients = player.Lobby.Members.Concat(player.Lobby.Spectators);
-                room = 0;
+                room = ChatRooms.Match;
             }
             else if (player.WatchingLobby is Lobby watched)
             {
                 recipients = watched.Members.Concat(watched.Spectators);
-                room = 0;
+                room = ChatRooms.Match;
             }
             else return;
 
@@ -2526,7 +2524,7 @@ namespace WKRace.Server
 
         void HandleChatJoin(Player player, ChatJoin join)
         {
-            if (join.Room != 1) return;      // the match room lives and dies with its match
+            if (join.Room != ChatRooms.Global) return;      // the match room lives and dies with its match
             if (!join.Join)
             {
                 player.InGlobalChat = false;                       // no echo: the client already closed its tab
@@ -2587,7 +2585,7 @@ namespace WKRace.Server
                 sb.Append(c);
                 lastWasSpace = false;
                 // Text is capped at 500 characters.
-                if (sb.Length >= 500) break;
+                if (sb.Length >= ProtocolConstants.MaxChatLength) break;
             }
             return sb.ToString().Trim();
         }
@@ -2632,8 +2630,8 @@ namespace WKRace.Server
                 .ThenBy(l => l.CreatedMs)
                 .ToList();
             // At most 40 entries; Cut tells the client the list was cut short.
-            var list = new LobbyList { Cut = open.Count > 40, WithSegments = BuildTag.AtLeast(player.ClientVersion, SegmentsVersion) };
-            foreach (var l in open.Take(40))
+            var list = new LobbyList { Cut = open.Count > LobbyList.MaxEntries, WithSegments = BuildTag.AtLeast(player.ClientVersion, SegmentsVersion) };
+            foreach (var l in open.Take(LobbyList.MaxEntries))
                 list.Entries.Add(new LobbyListEntry
                 {
                     LobbyId = l.Id,
@@ -2770,14 +2768,14 @@ namespace WKRace.Server
         void HandleRunNote(Player player, RunNote note)
         {
             long now = _now();
-            if (note.Kind == 1)
+            if (note.Kind == RunNote.Finished)
             {
                 // Kind 1 is a finished run, kind 2 a restart, each with its own minimum gap.
                 if (now - player.LastRunNoteFinishMs < RunNoteFinishGapMs) return;
                 player.LastRunNoteFinishMs = now;
                 CountFinishedRun(player, false, note.Segment);
             }
-            else if (note.Kind == 2)
+            else if (note.Kind == RunNote.Restarted)
             {
                 if (now - player.LastRunNoteRestartMs < RunNoteRestartGapMs) return;
                 player.LastRunNoteRestartMs = now;
@@ -2933,7 +2931,7 @@ namespace WKRace.Server
         void HandleRunEvent(Player player, RunEvent e)
         {
             // Kinds 1 to 6 are accepted; the rate check comes before anything else.
-            if (e.Kind == 0 || e.Kind > 6 || !EventAllowed(player)) return;
+            if (e.Kind == 0 || e.Kind > RunEventKind.Max || !EventAllowed(player)) return;
             var match = player.Match;
             if (match == null) return;
             var slot = match.SlotOf(player);
@@ -3108,7 +3106,7 @@ namespace WKRace.Server
             var count = new SpectatorCount
             {
                 MatchId = AudienceId(audience),
-                Count = (ushort)Math.Min(audience.Spectators.Count, 65535),
+                Count = (ushort)Math.Min(audience.Spectators.Count, ushort.MaxValue),
             };
             IEnumerable<Player> racers = audience.Match == null
                 ? new[] { audience.Solo }

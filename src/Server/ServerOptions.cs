@@ -10,7 +10,7 @@ namespace WKRace.Server;
 /// </summary>
 public sealed class ServerOptions
 {
-    public int Port = 47600;
+    public int Port = Protocol.ProtocolConstants.DefaultServerPort;
     public string CertificatePath;
     public string CertificatePassword;
     public string DatabaseKey;
