@@ -26,7 +26,7 @@ namespace WKRace.Client
         public int[] Keys { get; set; }
         public string GamePath { get; set; }
         public string BepInExRoot { get; set; }
-        public int ModPort { get; set; } = 47677;
+        public int ModPort { get; set; } = ProtocolConstants.DefaultLocalPort;
         public string LastModVersion { get; set; }
         public string NoticeSeen { get; set; }
         public bool Online { get; set; }
@@ -95,7 +95,7 @@ namespace WKRace.Client
             if (string.IsNullOrEmpty(s.Token) || s.PlayerId == Guid.Empty)
             {
                 s.PlayerId = Guid.NewGuid();
-                var t = new byte[32];
+                var t = new byte[ProtocolConstants.TokenLength];
                 using (var r = RandomNumberGenerator.Create()) { r.GetBytes(t); }
                 s.Token = Convert.ToBase64String(t);
             }
@@ -162,7 +162,7 @@ namespace WKRace.Client
 
         private static bool ValidToken(string token)
         {
-            try { return Convert.FromBase64String(token).Length == 32; }
+            try { return Convert.FromBase64String(token).Length == ProtocolConstants.TokenLength; }
             catch (FormatException) { return false; }
         }
     }

@@ -80,7 +80,7 @@ namespace WKRace.Client
         }
     }
 
-    // ----- Match history ------
+    // ----- Theme ------
 
     /// <summary>Tints used throughout the launcher, frozen so they are safe to share.</summary>
     static class Theme
@@ -283,7 +283,7 @@ namespace WKRace.Client
             string value = sb.ToString().Trim();
             // The length limit of 2 to 24 is checked after cleaning, so spaces that were dropped
             // do not count.
-            return value.Length < 2 || value.Length > 24 ? null : value;
+            return value.Length < 2 || value.Length > ProtocolConstants.MaxNameLength ? null : value;
         }
 
         static readonly string[] Adjectives = {
@@ -314,7 +314,7 @@ namespace WKRace.Client
             sb.Append(RandomNumberGenerator.GetInt32(10, 1000));
             string name = sb.ToString();
             // The result is kept within the same 24 character limit that Clean enforces.
-            return name.Length <= 24 ? name : name.Substring(0, 24);
+            return name.Length <= ProtocolConstants.MaxNameLength ? name : name.Substring(0, ProtocolConstants.MaxNameLength);
         }
     }
 

@@ -49,7 +49,7 @@ namespace WKRace.Client
         string _replayStatus = "";
         public ObservableCollection<ReplayRowModel> ReplayRows { get; } = new ObservableCollection<ReplayRowModel>();
 
-        // recent matches
+        // the lobby browser
         public ObservableCollection<BrowseRowModel> BrowseRows { get; } = new ObservableCollection<BrowseRowModel>();
         string _browseStatus = "";
 
@@ -93,10 +93,10 @@ namespace WKRace.Client
         public ObservableCollection<OnlineRowModel> PlayerRows { get; } = new ObservableCollection<OnlineRowModel>();
         public readonly List<ChatRoomModel> Rooms = new List<ChatRoomModel>
         {
-            new ChatRoomModel { Id = 1, Name = "Global", About = "Everyone who is connected.", Available = true },
-            new ChatRoomModel { Id = 0, Name = "Match", About = "Your lobby or 1v1. Opens and closes with it." },
+            new ChatRoomModel { Id = ChatRooms.Global, Name = "Global", About = "Everyone who is connected.", Available = true },
+            new ChatRoomModel { Id = ChatRooms.Match, Name = "Match", About = "Your lobby or 1v1. Opens and closes with it." },
         };
-        byte _selectedRoom = 1;
+        byte _selectedRoom = ChatRooms.Global;
         int _playersQueued = -1;
         readonly Dictionary<byte, Dictionary<string, DateTime>> _typers = new Dictionary<byte, Dictionary<string, DateTime>>();
         string _segmentSeed = "";

@@ -2,13 +2,12 @@ using System;
 using System.Windows.Input;
 using System.Windows.Media;
 using WKRace.Protocol;
-using ProtocolSegments = WKRace.Protocol.Segments;
 
 namespace WKRace.Client
 {
     internal sealed partial class MainViewModel : ObservableObject
     {
-        // ----- additions ------------------------------------------------------
+        // ----- Steam edition -------------------------------------------------
 
         private void OnLobbyLeftEdition()
         {
@@ -595,16 +594,16 @@ namespace WKRace.Client
                 Raise("HasLobbySegments");
                 return;
             }
-            var matchStart = message as SpectateStart;
-            if (matchStart != null) { OnSpectateStart(matchStart); return; }
-            var matchEnd = message as SpectateEnd;
-            if (matchEnd != null) { OnSpectateEnd(matchEnd); return; }
+            var spectateStart = message as SpectateStart;
+            if (spectateStart != null) { OnSpectateStart(spectateStart); return; }
+            var spectateEnd = message as SpectateEnd;
+            if (spectateEnd != null) { OnSpectateEnd(spectateEnd); return; }
             var count = message as SpectatorCount;
             if (count != null) { ToMod(count); return; }
             var watched = message as WatchedLobby;
             if (watched != null) { OnWatchedLobby(watched); return; }
-            var note = message as OpponentEvent;
-            if (note != null) { ToMod(note); return; }
+            var opponentEvent = message as OpponentEvent;
+            if (opponentEvent != null) { ToMod(opponentEvent); return; }
             var online = message as OnlineList;
             if (online != null) { OnOnlineList(online); return; }
             var profile = message as Profile;
@@ -663,8 +662,8 @@ namespace WKRace.Client
             if (page != null) { OnBoardPage(page); return; }
             var replayChunk = message as ReplayChunk;
             if (replayChunk != null) { OnReplayChunk(replayChunk); return; }
-            var note2 = message as BoardNote;
-            if (note2 != null) { OnBoardNote(note2); return; }
+            var boardNote = message as BoardNote;
+            if (boardNote != null) { OnBoardNote(boardNote); return; }
             var modVerdict = message as ModVerdict;
             if (modVerdict != null) { OnModVerdict(modVerdict); return; }
             var modsPage = message as ModsPage;
@@ -710,8 +709,8 @@ namespace WKRace.Client
             if (linkDone != null) { OnSteamLinkResult(linkDone); return; }
             var resumed = message as MatchResumed;
             if (resumed != null) { OnMatchResumed(resumed); return; }
-            var mr = message as MatchResult;
-            if (mr != null) { OnMatchResult(mr); return; }
+            var matchResult = message as MatchResult;
+            if (matchResult != null) { OnMatchResult(matchResult); return; }
             var pong = message as Pong;
             if (pong != null) { OnPong(pong); return; }
             var error = message as ErrorMessage;
@@ -721,7 +720,7 @@ namespace WKRace.Client
         /// <summary>Which segment a match is for, as a prefix for the race text.</summary>
         private static string SegmentTag(MatchFound found)
         {
-            string name = ProtocolSegments.Name(found.Segment);
+            string name = Segments.Name(found.Segment);
             // An unnamed segment gives an empty prefix, so the race text starts without a segment
             // tag.
             return name.Length > 0 ? name + " SEGMENT  -  " : "";

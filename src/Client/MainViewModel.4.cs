@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WKRace.Client;
 using WKRace.Protocol;
 
 namespace WKRace.Client
@@ -65,7 +64,7 @@ namespace WKRace.Client
                 ISoloBest best = _practice.Best;
                 // A best whose opponent name is not "Your best" is a saved run of another player,
                 // which changes both the versus line and the seed line.
-                bool banked = best != null && found.OpponentName != "Your best";
+                bool banked = best != null && found.OpponentName != SoloHost.BestName;
                 OpponentText = SegmentTag(found)
                     + (best == null
                         ? "UNRANKED RUN"
@@ -177,14 +176,14 @@ namespace WKRace.Client
             if (_practice != null && result.Outcome == MatchOutcome.Win && result.YourTimeMs >= 0)
             {
                 // The note reads _practice and _match before they are reset below.
-                NoteRun(1, _match != null ? _match.Segment : (byte)0);
+                NoteRun(RunNote.Finished, _match != null ? _match.Segment : (byte)0);
             }
             _voice.ClearPositions();
             // Kind and mode are captured here because the fields are cleared a few lines down.
             bool rankedSolo = _rankedSolo;
             bool practice = _practice != null || rankedSolo;
-            // KeepRun reads _rankedSolo and _recorder, so it must run before line 174 clears them
-            // and line 176 drops the recorder.
+            // KeepRun reads _rankedSolo and _recorder, so it must run before the lines below clear them
+            // and drop the recorder.
             bool keptNew = KeepRun(result, practice);
             _practice = null;
             _rankedSolo = false;
@@ -626,7 +625,7 @@ namespace WKRace.Client
                 _modVersion = hello.ModVersion;
                 _gameVersion = hello.GameVersion;
                 // The mod's wire protocol version must match this client's.
-                _modIncompatible = hello.ProtocolVersion != 10;
+                _modIncompatible = hello.ProtocolVersion != ProtocolConstants.ProtocolVersion;
                 // Remember the last mod version seen.
                 if (_settings.LastModVersion != hello.ModVersion)
                 {
@@ -936,7 +935,7 @@ namespace WKRace.Client
                     : "Unranked run restarted on a new seed.");
             }
             byte runSegment = _match.Segment;
-            NoteRun(2, runSegment);
+            NoteRun(RunNote.Restarted, runSegment);
             // This state is cleared before StartPractice because it returns early while a match is
             // live or the phase is InMatch.
             _practice = null;
@@ -1056,7 +1055,7 @@ namespace WKRace.Client
                 // A bad saved token just means the report goes unsigned.
             }
             // A token of any length other than 32 bytes is dropped, and the report goes unsigned.
-            if (token != null && token.Length != 32)
+            if (token != null && token.Length != ProtocolConstants.TokenLength)
             {
                 token = null;
             }

@@ -29,7 +29,7 @@ namespace WKRace.Client
             }
 
             _settings.PlayerId = result.PlayerId;
-            if (result.Token.Length == 32)
+            if (result.Token.Length == ProtocolConstants.TokenLength)
             {
                 // The token is stored only when it has exactly 32 bytes. Otherwise the saved token
                 // is left as it was.
@@ -744,7 +744,7 @@ namespace WKRace.Client
                 speakingNames.Add(peer.Name);
                 // 255 marks a peer that is not a racer. They are still shown as talking in the
                 // lobby list but not sent to the game.
-                if (peer.Racer != 255)
+                if (peer.Racer != VoicePeer.NoRacer)
                 {
                     racers.Add(peer.Racer);
                 }
@@ -1004,9 +1004,9 @@ namespace WKRace.Client
             }
 
             // Text longer than 500 characters is cut, not rejected.
-            if (text.Length > 500)
+            if (text.Length > ProtocolConstants.MaxChatLength)
             {
-                text = text.Substring(0, 500);
+                text = text.Substring(0, ProtocolConstants.MaxChatLength);
             }
 
             // The match room is updated before the room is looked up, so a room for a match that

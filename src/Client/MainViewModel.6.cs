@@ -192,7 +192,7 @@ namespace WKRace.Client
                 }
                 catch (COMException)
                 {
-                    Thread.Sleep(HandoverSeconds);   // another program has the clipboard open
+                    Thread.Sleep(30);   // another program has the clipboard open
                 }
             }
             Log("Could not copy to the clipboard. Select the code and copy it by hand.");
@@ -662,7 +662,7 @@ namespace WKRace.Client
             // The old key is backed up before it is overwritten, so the account can be restored.
             _settings.Backup("replaced-key");
             _settings.PlayerId = Guid.NewGuid();
-            var bytes = new byte[32];
+            var bytes = new byte[ProtocolConstants.TokenLength];
             // 32 random bytes give a 44-character Base64 token.
             using (RandomNumberGenerator random = RandomNumberGenerator.Create())
                 random.GetBytes(bytes);
@@ -829,9 +829,9 @@ namespace WKRace.Client
             Func<bool> online = () => _link == LinkState.Connected;
             ModsCommand = new RelayCommand(() => { OpenMods?.Invoke(); RequestMods(0); });
             // Pages are 10 entries; going up stops at offset zero.
-            ModsUpCommand = new RelayCommand(() => RequestMods(Math.Max(0, _modsOffset - 10)), () => online() && _modsOffset > 0);
+            ModsUpCommand = new RelayCommand(() => RequestMods(Math.Max(0, _modsOffset - ModsRequest.MaxRows)), () => online() && _modsOffset > 0);
             // Going down is allowed only while another page exists past this one.
-            ModsDownCommand = new RelayCommand(() => RequestMods(_modsOffset + 10), () => online() && _modsOffset + 10 < _modsTotal);
+            ModsDownCommand = new RelayCommand(() => RequestMods(_modsOffset + ModsRequest.MaxRows), () => online() && _modsOffset + ModsRequest.MaxRows < _modsTotal);
         }
 
         private void OnGameMods(LoadedMods part)

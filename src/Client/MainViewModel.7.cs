@@ -103,7 +103,7 @@ namespace WKRace.Client
                 }
 
                 // Shows a page of ten rows, for example offset 20 of 25 gives "21-25 OF 25".
-                return (_modsOffset + 1) + "-" + Math.Min(_modsTotal, _modsOffset + 10) + " OF " + _modsTotal;
+                return (_modsOffset + 1) + "-" + Math.Min(_modsTotal, _modsOffset + ModsRequest.MaxRows) + " OF " + _modsTotal;
             }
         }
 
@@ -120,7 +120,7 @@ namespace WKRace.Client
 
             ModsStatus = "";
             // A negative offset is clamped to the first page.
-            _server.Send(new ModsRequest { Offset = Math.Max(0, offset), Count = 10 });
+            _server.Send(new ModsRequest { Offset = Math.Max(0, offset), Count = ModsRequest.MaxRows });
         }
 
         private void OnModsPage(ModsPage page)
@@ -172,7 +172,7 @@ namespace WKRace.Client
             Log((row.Approved ? "Marked as not approved: " : "Marked as approved: ")
                 + row.Mod.Name + " (every version).");
             // Asks for the same page again so the changed mark shows up.
-            _server.Send(new ModsRequest { Offset = _modsOffset, Count = 10 });
+            _server.Send(new ModsRequest { Offset = _modsOffset, Count = ModsRequest.MaxRows });
         }
 
         // --- Players (everyone online right now) ---
@@ -212,7 +212,7 @@ namespace WKRace.Client
         {
             // Pages hold 20 players. Paging forward past the last entry is refused, and paging
             // back stops at zero.
-            var next = Math.Max(0, _playersOffset + step * 20);
+            var next = Math.Max(0, _playersOffset + step * OnlineList.PageSize);
             if (next >= _playersTotal && step > 0)
             {
                 return;
@@ -223,7 +223,7 @@ namespace WKRace.Client
         }
 
         public bool PlayersHasPrevious => _playersOffset > 0;
-        public bool PlayersHasNext => _playersOffset + 20 < _playersTotal;
+        public bool PlayersHasNext => _playersOffset + OnlineList.PageSize < _playersTotal;
 
         public void SelectPlayer(OnlineRowModel row)
         {
@@ -266,7 +266,7 @@ namespace WKRace.Client
             PlayersStatus = _playersTotal == 1
                 ? "Only you are online right now."
                 : _playersTotal + " players online"
-                    + (_playersTotal > 20 ? " (" + (_playersOffset + 1) + "-" + last + ")" : "") + ".";
+                    + (_playersTotal > OnlineList.PageSize ? " (" + (_playersOffset + 1) + "-" + last + ")" : "") + ".";
         }
 
         public static string ActivityText(PlayerActivity activity)
@@ -629,9 +629,9 @@ namespace WKRace.Client
                 Raise(nameof(ChatAutoGlobal));
                 // Room 1 is GLOBAL; turning the switch on joins it at once, while turning it off
                 // does not leave it.
-                if (value && !Room(1).Joined)
+                if (value && !Room(ChatRooms.Global).Joined)
                 {
-                    JoinRoom(1);
+                    JoinRoom(ChatRooms.Global);
                 }
             }
         }
@@ -672,7 +672,7 @@ namespace WKRace.Client
                 return;
             }
 
-            if (id == 1)
+            if (id == ChatRooms.Global)
             {
                 if (!ChatConnected)
                 {
@@ -685,7 +685,7 @@ namespace WKRace.Client
                 room.Lines.Clear();
                 _server.Send(new ChatJoin { Room = id, Join = true });
             }
-            else if (id == 0)
+            else if (id == ChatRooms.Match)
             {
                 _matchLeft = false;
             }
@@ -703,7 +703,7 @@ namespace WKRace.Client
                 return;
             }
 
-            if (id == 1)
+            if (id == ChatRooms.Global)
             {
                 // Leaving GLOBAL is remembered, so a reconnect does not join it again.
                 _globalLeft = true;
@@ -712,7 +712,7 @@ namespace WKRace.Client
                     _server.Send(new ChatJoin { Room = id, Join = false });
                 }
             }
-            else if (id == 0)
+            else if (id == ChatRooms.Match)
             {
                 _matchLeft = true;
             }
@@ -747,7 +747,7 @@ namespace WKRace.Client
 
         private void OnWelcomeChat()
         {
-            var global = Room(1);
+            var global = Room(ChatRooms.Global);
             // A welcome means a new session with the server, so GLOBAL starts out unjoined and
             // empty and is joined again unless the player left it on purpose.
             global.Joined = false;
@@ -755,10 +755,10 @@ namespace WKRace.Client
             if (ChatAutoGlobal && !_globalLeft)
             {
                 byte selected = _selectedRoom;
-                JoinRoom(1);
+                JoinRoom(ChatRooms.Global);
                 // Joining GLOBAL selects it; put back the room that was on screen before the
                 // reconnect if it is still joined.
-                if (selected != 1 && Room(selected) != null && Room(selected).Joined)
+                if (selected != ChatRooms.Global && Room(selected) != null && Room(selected).Joined)
                 {
                     _selectedRoom = selected;
                 }
@@ -792,7 +792,7 @@ namespace WKRace.Client
             }
 
             _inMatchRoom = open;
-            var room = Room(0);
+            var room = Room(ChatRooms.Match);
             room.Available = open;
             if (open)
             {
@@ -816,7 +816,7 @@ namespace WKRace.Client
 
             // A match-room line can come in before the lobby or match state has opened the room,
             // so the room's availability is checked again first.
-            if (chat.Room == 0)
+            if (chat.Room == ChatRooms.Match)
             {
                 UpdateMatchRoom();
             }
@@ -827,7 +827,7 @@ namespace WKRace.Client
                 // Only system lines are shown outside a joined room, and they go to the room on
                 // screen instead. A system line for the match room is still dropped after the
                 // player left that room while it stays open.
-                if (!chat.System || (room != null && room.Id == 0 && _matchLeft && _inMatchRoom))
+                if (!chat.System || (room != null && room.Id == ChatRooms.Match && _matchLeft && _inMatchRoom))
                 {
                     return;
                 }
@@ -886,7 +886,7 @@ namespace WKRace.Client
                 if (_segmentRules == null)
                 {
                     _segmentRules = new RulesModel(
-                        (MatchRules)(byte)_settings.SegmentRules,
+                        (MatchRules)_settings.SegmentRules,
                         MatchMode.Duel,
                         false,
                         r =>

@@ -293,15 +293,15 @@ internal sealed partial class MainViewModel : ObservableObject
                 return;
             }
             string? theirs = lobby.GetData(LobbyKeyVersion);
-            uint who = code;
-            // A failed parse leaves who at 0, which the check below refuses.
-            if (who == 0) uint.TryParse(lobby.GetData(LobbyKeyCode), System.Globalization.NumberStyles.None,
-                                        System.Globalization.CultureInfo.InvariantCulture, out who);
+            uint lobbyId = code;
+            // A failed parse leaves lobbyId at 0, which the check below refuses.
+            if (lobbyId == 0) uint.TryParse(lobby.GetData(LobbyKeyCode), System.Globalization.NumberStyles.None,
+                                        System.Globalization.CultureInfo.InvariantCulture, out lobbyId);
             _ = ulong.TryParse(lobby.GetData(LobbyKeyHost), System.Globalization.NumberStyles.None,
                                System.Globalization.CultureInfo.InvariantCulture, out ulong hostSteam);
             // A lobby is usable only with the mark, a nonzero code and a nonzero host. A host that
             // has not yet written its record fails here.
-            if (lobby.GetData(LobbyKeyMark) != "1" || who == 0 || hostSteam == 0)
+            if (lobby.GetData(LobbyKeyMark) != "1" || lobbyId == 0 || hostSteam == 0)
             {
                 lobby.Leave();                 // not one of ours, or not fully open yet
                 LobbyText = "That is not a WK Race lobby, or it is still opening. Try again in a moment.";
@@ -338,9 +338,9 @@ internal sealed partial class MainViewModel : ObservableObject
             // Announce the role before connecting: the host needs it to refuse a
             // lobby that fills up while the connection is being negotiated.
             lobby.SetMemberData(MemberKeyRole, watch ? RoleWatch : RolePlayer);
-            // who is nonzero here, proven by the check above.
-            if (watch) _pendingWatch = who;
-            else _pendingJoin = who;
+            // lobbyId is nonzero here, proven by the check above.
+            if (watch) _pendingWatch = lobbyId;
+            else _pendingJoin = lobbyId;
             ConnectToServer();
             LobbyText = (watch ? "Connecting to watch " : "Connecting to ")
                       + (lobby.GetData(LobbyKeyName) ?? "the host") + "...";
@@ -485,7 +485,7 @@ internal sealed partial class MainViewModel : ObservableObject
         Raise(nameof(IsWatching));
         _handoverFrom = oldHost;
         // The handover has 30 seconds to find a new host.
-        _handoverUntil = DateTime.UtcNow.AddSeconds(30);
+        _handoverUntil = DateTime.UtcNow.AddSeconds(HandoverSeconds);
         // A pending host-lost time would otherwise end the session while the handover still has
         // its 30 seconds.
         _hostLostAt = DateTime.MinValue;     // the session check yields to the handover

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows.Input;
 using UnityEngine;
 using WKRace.Protocol;
-using Segments = WKRace.Protocol.Segments;
 
 namespace WKRace.Client;
 
@@ -169,18 +168,18 @@ sealed partial class MainViewModel : ObservableObject
         {
             // Copies per iteration so each row's play command holds its own row and board.
             BoardRow captured = row;
-            BoardKind bestOf = page.Board;
+            BoardKind board = page.Board;
             BoardRows.Add(new BoardRowModel
             {
                 Rank = "#" + row.Rank,
                 Name = row.Name,
-                Value = bestOf == BoardKind.Rating
+                Value = board == BoardKind.Rating
                     ? row.Value.ToString(CultureInfo.InvariantCulture)
                     : RaceFormat.Time(row.Value, 2),
                 Detail = row.Detail,
                 Brush = row.You ? Theme.Good : row.Rank <= 3 ? Theme.Warn : Theme.Accent,
                 CanPlay = row.Replay,
-                PlayCommand = new RelayCommand(() => RequestReplay(bestOf, captured),
+                PlayCommand = new RelayCommand(() => RequestReplay(board, captured),
                     () => captured.Replay && !_matchActive && _replayWanted == null),
             });
         }
