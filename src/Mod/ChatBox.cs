@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
 using WKRace.Client;
+using WKRace.Protocol;
 
 namespace WKRace.Mod
 {
@@ -153,7 +154,7 @@ namespace WKRace.Mod
                 {
                     submitted = true;
                 }
-                else if (!char.IsControl(c) && sb.Length < 500)
+                else if (!char.IsControl(c) && sb.Length < ProtocolConstants.MaxChatLength)
                 {
                     sb.Append(c);
                 }

@@ -39,8 +39,7 @@ namespace WKRace.Mod
                                    ". You are playing as a new player.";
                     Plugin.Log.LogWarning(StartProblem);
                 }
-                var endpoint = Endpoint();
-                Vm = new MainViewModel(settings, endpoint, false);
+                Vm = new MainViewModel(settings, Endpoint(), false);
 
                 Plugin.Log.LogInfo("WKSR runs inside the game: player " + settings.Name +
                                    (settings.IsNew ? " (new)" : "") + ".");
@@ -62,7 +61,7 @@ namespace WKRace.Mod
                 return OfficialServer.Endpoint();
             }
             var host = test;
-            var port = 47600;
+            var port = ProtocolConstants.DefaultServerPort;
             // "host:port" splits at the last colon, e.g. "localhost:47601" gives host "localhost"
             // and port 47601. Without a colon, port 47600 is used.
             var colon = test.LastIndexOf(':');

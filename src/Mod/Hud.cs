@@ -320,7 +320,7 @@ namespace WKRace.Mod
             int keep = columns - 40;
             string draftText = chat.Draft.Length > keep ? "..." + chat.Draft.Substring(chat.Draft.Length - keep) : chat.Draft;
             Label(18f, inputY + 4f, _vw - 220f, 29f, prefix + draftText + caret, ChatFont, Color.white, TextAlignmentOptions.Left);
-            int left = 500 - chat.Draft.Length;
+            int left = ProtocolConstants.MaxChatLength - chat.Draft.Length;
             int silenced = EmbeddedClient.Vm != null ? EmbeddedClient.Vm.ChatSilencedSeconds : 0;
             if (silenced > 0)
                 Label(_vw - 260f, inputY + 4f, 240f, 21f, "SILENCED: " + silenced, 16f, ChatRed, TextAlignmentOptions.Right);

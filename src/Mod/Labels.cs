@@ -17,15 +17,15 @@ namespace WKRace.Mod
         public static string Short(string raw)
         {
             if (string.IsNullOrEmpty(raw)) return "";
-            string short_;
-            if (Shorts.TryGetValue(raw, out short_)) return short_;
-            short_ = Level(raw);
+            string label;
+            if (Shorts.TryGetValue(raw, out label)) return label;
+            label = Level(raw);
             // Labels over 16 characters become the first 15 plus ".", which is 16 in all.
-            if (short_.Length > 16) short_ = short_.Substring(0, 15) + ".";
+            if (label.Length > 16) label = label.Substring(0, 15) + ".";
             // This clears when the cache is past 2000 entries, before adding the new one, so the
             // cache stays near that size.
             if (Shorts.Count > 2000) Shorts.Clear();
-            return Shorts[raw] = short_;
+            return Shorts[raw] = label;
         }
 
         public static string At(string raw)

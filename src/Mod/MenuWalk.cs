@@ -325,7 +325,7 @@ internal static class MenuWalk
                 // Picks the first row that is not you, once the list has one.
                 Until("another player in the list", 10f, () => Vm.PlayerRows.Any(r => !r.You));
                 Do(() => Vm.SelectPlayer(
-                    Vm.PlayerRows.FirstOrDefault(r => !r.You) is { } other ? other : null));
+                    Vm.PlayerRows.FirstOrDefault(r => !r.You)));
                 Wait(1f);
                 Shot("players-2-card");
                 Do(() =>

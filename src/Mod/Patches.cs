@@ -202,7 +202,7 @@ namespace WKRace.Mod
         {
             // These are the FNV-1a 32-bit offset basis and prime. The multiplications rely on uint
             // arithmetic wrapping on overflow.
-            uint h = 2166136261u;
+            uint h = Fnv1a.Offset;
             // A null name hashes like an empty one. Each char is folded in as one UTF-16 code
             // unit.
             if (name != null)

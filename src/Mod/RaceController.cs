@@ -1591,14 +1591,14 @@ namespace WKRace.Mod
             if ((s.Bans == null || (!s.Bans.Done && s.Bans.Pool.Count == 0))
                 && Time.unscaledTime >= s.NextBanReady && _link.Connected)
             {
-                System.Collections.Generic.List<string> excluded = ArtifactBans.Pool();
+                System.Collections.Generic.List<string> pool = ArtifactBans.Pool();
                 s.NextBanReady = Time.unscaledTime + 3f;
-                if (excluded != null)
+                if (pool != null)
                 {
                     _link.Send(new BanReady
                     {
                         MatchId = s.MatchId,
-                        Pool = new List<string>(excluded)
+                        Pool = new List<string>(pool)
                     });
                 }
             }

@@ -56,7 +56,7 @@ internal static class RunEvents
             return;
         }
 
-        Report((byte)RunEventKind.ItemUsed, ItemLabel(__instance.item), Vector3.zero);
+        Report(RunEventKind.ItemUsed, ItemLabel(__instance.item), Vector3.zero);
     }
 
     /// <summary>
@@ -74,7 +74,7 @@ internal static class RunEvents
             return;
         }
 
-        Report((byte)RunEventKind.Button, __instance.name, __instance.transform.position);
+        Report(RunEventKind.Button, __instance.name, __instance.transform.position);
     }
 
     /// <summary>
@@ -92,7 +92,7 @@ internal static class RunEvents
             return;
         }
 
-        Report((byte)RunEventKind.HoldFinished, __instance.name, __instance.transform.position);
+        Report(RunEventKind.HoldFinished, __instance.name, __instance.transform.position);
     }
 
     private static void ZonePrefix(UT_TriggerZone __instance, Collider other)
@@ -114,7 +114,7 @@ internal static class RunEvents
             return;
         }
 
-        Report((byte)RunEventKind.TriggerZone, __instance.name, __instance.transform.position);
+        Report(RunEventKind.TriggerZone, __instance.name, __instance.transform.position);
     }
 
     private static void EventZonePrefix(UT_EventZone __instance, Collider other)
@@ -134,7 +134,7 @@ internal static class RunEvents
             return;
         }
 
-        Report((byte)RunEventKind.EventZone, __instance.name, __instance.transform.position);
+        Report(RunEventKind.EventZone, __instance.name, __instance.transform.position);
     }
 
     private static void BranchPrefix(UT_BranchGenerator __instance)
@@ -144,7 +144,7 @@ internal static class RunEvents
             return;
         }
 
-        Report((byte)RunEventKind.Branch, __instance.name, __instance.transform.position);
+        Report(RunEventKind.Branch, __instance.name, __instance.transform.position);
     }
 
     private static bool IsLocalPlayer(Collider other)
@@ -215,7 +215,7 @@ internal static class RunEvents
 
         switch (e.Kind)
         {
-            case (byte)RunEventKind.Button:
+            case RunEventKind.Button:
             {
                 var button = Find<CL_Button>(e.Name, shared);
                 if (button == null)
@@ -226,7 +226,7 @@ internal static class RunEvents
                 button.Interact();
                 return true;
             }
-            case (byte)RunEventKind.HoldFinished:
+            case RunEventKind.HoldFinished:
             {
                 var hold = Find<CL_HoldButton>(e.Name, shared);
                 if (hold == null)
@@ -244,7 +244,7 @@ internal static class RunEvents
 
                 return true;
             }
-            case (byte)RunEventKind.TriggerZone:
+            case RunEventKind.TriggerZone:
             {
                 var zone = Find<UT_TriggerZone>(e.Name, shared);
                 if (zone == null)
@@ -265,7 +265,7 @@ internal static class RunEvents
 
                 return true;
             }
-            case (byte)RunEventKind.EventZone:
+            case RunEventKind.EventZone:
             {
                 var zone = Find<UT_EventZone>(e.Name, shared);
                 if (zone == null)
@@ -286,7 +286,7 @@ internal static class RunEvents
 
                 return true;
             }
-            case (byte)RunEventKind.Branch:
+            case RunEventKind.Branch:
             {
                 var branch = Find<UT_BranchGenerator>(e.Name, shared);
                 if (branch == null)

@@ -228,7 +228,7 @@ internal static class SpawnSeeding
         // Rounding to whole units lets positions that differ by a fraction hash alike, unless they
         // straddle a .5 boundary.
         var p = GameBridge.ToShared(level.transform.position);
-        uint id = Fnv1a.Add(2166136261u, level.levelName);
+        uint id = Fnv1a.Add(Fnv1a.Offset, level.levelName);
         id = Fnv1a.Add(id, Mathf.RoundToInt(p.x));
         id = Fnv1a.Add(id, Mathf.RoundToInt(p.y));
         id = Fnv1a.Add(id, Mathf.RoundToInt(p.z));

@@ -244,9 +244,9 @@ internal sealed class Spectator
             // open and the game is not paused.
             if (!MenuUi.IsOpen && !GameBridge.GamePaused)
             {
-                var look2 = InputManager.GetLookVector();
-                _orbitYaw += look2.x * OrbitSpeed;
-                _orbitPitch = Mathf.Clamp(_orbitPitch - look2.y * OrbitSpeed, -60f, 80f);
+                var lookInput = InputManager.GetLookVector();
+                _orbitYaw += lookInput.x * OrbitSpeed;
+                _orbitPitch = Mathf.Clamp(_orbitPitch - lookInput.y * OrbitSpeed, -60f, 80f);
 
                 float wheel = Input.mouseScrollDelta.y;
                 // One notch of 1 moves the camera 0.6 units, e.g. from 4 to 3.4 when zooming in.
